@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using DorveTia.IO.Ipf.Dp;
-using DorveTia.IO.Ipf.Dp.EX;
 
 namespace DorveTia.IO.Packet
 {
@@ -164,7 +163,7 @@ namespace DorveTia.IO.Packet
 
             result.header = header;
 
-            if (!Parse(result, data, offset, header))
+            if (!Parse(result, data, offset + 12, header))
             {
                 return null;
             }
@@ -234,7 +233,7 @@ namespace DorveTia.IO.Packet
                 return false;
             }
 
-            if (data.Length < (offset + GPSPacketSize))
+            if (data.Length < (offset + 41))
             {
                 return false;
             }
