@@ -956,7 +956,7 @@ namespace DorveTia.IO.Ipf
 		{
 			unsafe
 			{
-				fixed (byte* dest = &fileHeader.FixedPart.Imsi.FixedElementField)
+				fixed (byte* dest = fileHeader.FixedPart.Imsi)
 				{
 					byte[] temp =new byte[17];
 					data.CopyTo(temp,0);

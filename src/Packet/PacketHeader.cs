@@ -490,7 +490,7 @@ namespace DorveTia.IO.Packet
         /// <param name="data"></param>
         /// <param name="offset"></param>
         /// <returns></returns>
-        public static bool Parse(PacketHeader packetHeader, byte[] data, int offset)
+        public static bool Parse(PacketHeader packetHeader, byte[] data, int offset = 0)
         {
             // Returns false without reading anything when the 12-byte header would run past the
             // end of the array.

@@ -13,7 +13,7 @@ namespace DorveTia.IO.Ipf.FileInfo
         {
             MessageIds = new SortedList<ushort, byte>();
             FixedPart.PacketMessageId = (ushort)Constants.MessageId_BlockIndex;
-            FixedPart.PacketLength = (ushort)Constants.BlockIndexSize;
+            FixedPart.PacketLength = (short)Constants.BlockIndexSize;
             FixedPart.BeginLatitude = Int32.MinValue;
             FixedPart.BeginLongitude = Int32.MinValue;
             FixedPart.EndLatitude = Int32.MinValue;

@@ -46,6 +46,15 @@ namespace DorveTia.IO.Ipf.FileInfo
         /// </summary>
         public const int BlockNumInSegment = 256;
 
+        public const int MaxBlockCountPerSegment = BlockNumInSegment;
+
+        public const int MaxPacketCountOfBlock = PacketNumInBlock;
+
+        /// <summary>
+        /// v5 索引中每个数据包记录的长度：4 字节偏移 + 8 字节时间
+        /// </summary>
+        public const int PacketHeaderSizeInIpf = 12;
+
         /// <summary>
         /// 文件刷新的最大时间，单位为毫秒
         /// </summary>

@@ -189,6 +189,26 @@ namespace DorveTia.IO.Ipf.FileInfo
             }
         }
 
+        public unsafe byte[] GetFileId()
+        {
+            byte[] fileId = new byte[Constants.FileIdSize];
+            fixed (byte* p = this.FixedPart.FileId)
+            {
+                System.Runtime.InteropServices.Marshal.Copy((IntPtr)p, fileId, 0, fileId.Length);
+            }
+            return fileId;
+        }
+
+        public unsafe byte[] GetImsi()
+        {
+            byte[] imsi = new byte[Constants.ImsiSize];
+            fixed (byte* p = this.FixedPart.Imsi)
+            {
+                System.Runtime.InteropServices.Marshal.Copy((IntPtr)p, imsi, 0, imsi.Length);
+            }
+            return imsi;
+        }
+
         /// <summary>
         /// Only the first hashBytes.Length bytes are compared, and fewer than 16 bytes always
         /// fails.

@@ -202,7 +202,7 @@ namespace DorveTia.IO.Ipf.v4
 			}
 			
 			header.PacketIndexExtendLength = 2;
-			fixed (byte* p = &header.FixedPart.FileId.FixedElementField)
+			fixed (byte* p = header.FixedPart.FileId)
 			{
 				System.Runtime.InteropServices.Marshal.Copy(seed, 0, (IntPtr)p, seed.Length);
 			}
@@ -258,7 +258,7 @@ namespace DorveTia.IO.Ipf.v4
 			foreach (KeyValuePair<ushort, int> kv in MessageIds)
 			{
 				key = kv.Key;
-				fixed (byte* p = &FixedPart.MessageIds.FixedElementField)
+				fixed (byte* p = FixedPart.MessageIds)
 				{
 					p[next++] = (byte)(key & 0xff);
 					key >>= 8;
@@ -295,7 +295,7 @@ namespace DorveTia.IO.Ipf.v4
 			// be stored as an entry. Later duplicates of an id are ignored.
 			while (editionInterval < 4096)
 			{
-				fixed (byte* p = &FixedPart.MessageIds.FixedElementField)
+				fixed (byte* p = FixedPart.MessageIds)
 				{
 					key = p[next++] + (p[next++] << 8);
 					value = p[next++] + (p[next++] << 8) + (p[next++] << 16) + (p[next++] << 24);
@@ -319,7 +319,7 @@ namespace DorveTia.IO.Ipf.v4
 			// All 256 slots are written, including trailing zero slots.
 			foreach (Int32 offset in this.SegmentIndexOffsets)
 			{
-				fixed (byte* p = &FixedPart.SegmentOffsets.FixedElementField)
+				fixed (byte* p = FixedPart.SegmentOffsets)
 				{
 					value = offset;
 					p[next++] = (byte)(value & 0xff);
@@ -340,7 +340,7 @@ namespace DorveTia.IO.Ipf.v4
 			int editionInterval = 0;
 			while (editionInterval < 256)
 			{
-				fixed (byte* p = &FixedPart.SegmentOffsets.FixedElementField)
+				fixed (byte* p = FixedPart.SegmentOffsets)
 				{
 					offset = p[next++] + (p[next++] << 8) + (p[next++] << 16) + (p[next++] << 24);
 				}
@@ -363,10 +363,30 @@ namespace DorveTia.IO.Ipf.v4
 				return;
 			}
 
-			fixed (byte* p = &FixedPart.SignData.FixedElementField)
+			fixed (byte* p = FixedPart.SignData)
 			{
 				System.Runtime.InteropServices.Marshal.Copy(hashBytes, 0, (IntPtr)p, hashBytes.Length);
 			}
+		}
+
+		public unsafe byte[] GetFileId()
+		{
+			byte[] fileId = new byte[FileInfo.Constants.FileIdSize];
+			fixed (byte* p = FixedPart.FileId)
+			{
+				System.Runtime.InteropServices.Marshal.Copy((IntPtr)p, fileId, 0, fileId.Length);
+			}
+			return fileId;
+		}
+
+		public unsafe byte[] GetImsi()
+		{
+			byte[] imsi = new byte[FileInfo.Constants.ImsiSize];
+			fixed (byte* p = FixedPart.Imsi)
+			{
+				System.Runtime.InteropServices.Marshal.Copy((IntPtr)p, imsi, 0, imsi.Length);
+			}
+			return imsi;
 		}
 
 		public unsafe bool CompareSign(byte[] hashBytes)
@@ -377,7 +397,7 @@ namespace DorveTia.IO.Ipf.v4
 			{
 				return false;
 			}
-			fixed (byte* p = &FixedPart.SignData.FixedElementField)
+			fixed (byte* p = FixedPart.SignData)
 			{
 				for (int i = 0; i < hashBytes.Length; i++)
 				{
@@ -458,14 +478,14 @@ namespace DorveTia.IO.Ipf.v4
 			// A null or empty array leaves that field unchanged.
 			if (verBytes != null && verBytes.Length != 0)
 			{
-				fixed (byte* p = &FixedPart.versionNum.FixedElementField)
+				fixed (byte* p = FixedPart.versionNum)
 				{
 					System.Runtime.InteropServices.Marshal.Copy(verBytes, 0, (IntPtr)p, verBytes.Length);
 				}
 			}
 			if (planBytes != null && planBytes.Length != 0)
 			{
-				fixed (byte* p = &FixedPart.planAllocation.FixedElementField)
+				fixed (byte* p = FixedPart.planAllocation)
 				{
 					System.Runtime.InteropServices.Marshal.Copy(planBytes, 0, (IntPtr)p, planBytes.Length);
 				}

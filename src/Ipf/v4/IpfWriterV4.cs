@@ -1013,7 +1013,7 @@ namespace DorveTia.IO.Ipf.v4
         /// </summary>
         public unsafe void SetImsi(byte[] data)
         {
-            fixed (byte* p = &(fileHeader.FixedPart.Imsi.FixedElementField))
+            fixed (byte* p = fileHeader.FixedPart.Imsi)
             {
                 byte[] cache = new byte[17];
                 data.CopyTo(cache, 0);

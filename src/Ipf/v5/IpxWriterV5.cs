@@ -21,7 +21,7 @@ namespace DorveTia.IO.Ipf.v5
     {
         private string fileName;
         private string sourceFileName;
-        private FileHeader fileHeader;
+        private v4.FileHeader fileHeader;
         private SegmentIndex currentSegment;
         private BlockIndex currentBlock;
         private Stream fileStream;
@@ -130,7 +130,7 @@ namespace DorveTia.IO.Ipf.v5
 
         private void InitializeHeader()
         {
-            fileHeader = FileHeader.NewFileHeader(sourceFileNametype, fileID);
+            fileHeader = v4.FileHeader.NewFileHeader(sourceFileNametype, fileID);
             fileHeader.SegmentIndexOffsets[(int)fileHeader.FixedPart.SizeOfSegment] = FileHeaderLength;
             fileHeader.FixedPart.SizeOfSegment++;
             WriteFileHeader();
@@ -813,7 +813,7 @@ namespace DorveTia.IO.Ipf.v5
         {
             // The header field is pinned while 17 bytes are copied into it. Shorter data is padded
             // with zeros, and data longer than 17 bytes makes CopyTo throw.
-            fixed (byte* ptr = &fileHeader.FixedPart.Imsi.FixedElementField)
+            fixed (byte* ptr = fileHeader.FixedPart.Imsi)
             {
                 byte[] newValue = new byte[17];
                 data.CopyTo(newValue, 0);
