@@ -20,7 +20,7 @@ namespace DorveTia.IO.Ipf
 
         DirectoryInfo directoryInfo = null;
         PacketHeader packetHeader = new PacketHeader();
-        FileInfo[] fileInfos = null;
+        System.IO.FileInfo[] fileInfos = null;
         IList<GpsInfo> poInfos = null;
         public GpsSequenceStepReader(ISequenceStepReader iSequenceStepReader, string filePath)
         {
@@ -33,7 +33,7 @@ namespace DorveTia.IO.Ipf
                 // Throws when the path has no directory part.
                 directoryInfo = new DirectoryInfo(Path.GetDirectoryName(filePath) ?? throw new System.InvalidOperationException());
                 fileInfos = directoryInfo.GetFiles();
-                foreach (FileInfo f in fileInfos)
+                foreach (System.IO.FileInfo f in fileInfos)
                 {
                     if (Path.GetExtension(f.ToString()) == ".xml")
                     {
@@ -139,7 +139,7 @@ namespace DorveTia.IO.Ipf
             return null;
         }
 
-        IList<GpsInfo> ReadFillGPSPoints(string fillGPSInfoFile)
+        internal static IList<GpsInfo> ReadFillGPSPoints(string fillGPSInfoFile)
         {
             List<GpsInfo> infos = new List<GpsInfo>();
             if (!File.Exists(fillGPSInfoFile))

@@ -2,10 +2,7 @@ namespace DorveTia.IO.Ipf
 {
     using DorveTia.Core.Services;
     using DorveTia.IO.Debug;
-    using DorveTia.IO.Ipf.Exceptions;
-    using DorveTia.IO.Ipf.Filter;
     using DorveTia.IO.Ipf.FileInfo;
-    using DorveTia.IO.Ipf.LogFetcher;
     using DorveTia.IO.Packet;
     using System;
     using System.Collections.Generic;
@@ -13,7 +10,6 @@ namespace DorveTia.IO.Ipf
     using System.Security.Cryptography;
     using System.Text;
     using System.Threading;
-    using GarroVo.IO;
 
     internal sealed class IpfReaderV3 : IReader, IDisposable
     {
@@ -1849,6 +1845,14 @@ namespace DorveTia.IO.Ipf
         public long GetSourceFileSize()
         {
             return this.fileStream.Length;
+        }
+
+        /// <summary>
+        /// A v3 file holds its own packets, so it names no filtered index.
+        /// </summary>
+        public string GetFilterIpxName(string fileName)
+        {
+            return null;
         }
 
         public Dictionary<ushort, int> LogCodes

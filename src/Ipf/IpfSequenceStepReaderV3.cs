@@ -217,6 +217,40 @@ namespace DorveTia.IO.Ipf
             return true;
         }
 
+        public bool IsOpened()
+        {
+            return isOpened;
+        }
+
+        /// <summary>
+        /// True while no data packet has been stepped over since Open or Reset.
+        /// </summary>
+        public bool IsFirstPacket()
+        {
+            return currentPacketIndex == 0;
+        }
+
+        /// <summary>
+        /// Timestamp (with the time offset, as PeekPacketHeader) of the packet starting at the
+        /// given file offset; -1 when no packet header fits there. The read position is kept.
+        /// </summary>
+        public long GetTimestampByOffset(long offset)
+        {
+            EnsureThreadContextValid();
+            lock (lockObject)
+            {
+                if (offset < 0 || offset + 12 > streamLength)
+                {
+                    return -1;
+                }
+                long position = reader.BaseStream.Position;
+                reader.BaseStream.Seek(offset, SeekOrigin.Begin);
+                byte[] header = reader.ReadBytes(12);
+                reader.BaseStream.Seek(position, SeekOrigin.Begin);
+                return PacketHeader.HeaderBytesToTimestamp(header, 0) + this.GetTimeOffsetDo();
+            }
+        }
+
         /// <summary>
         /// Relocate to the first packet
         /// </summary>
