@@ -6,14 +6,12 @@ using System.Text;
 using System.Windows.Forms;
 using System.IO;
 
-using DorveTia.Dp;
 
 using DorveTia.IO.Gps;
 using DorveTia.IO.Ipf;
 using DorveTia.IO.Dlf;
 using DorveTia.IO.Ipf.v4;
 using DorveTia.Core.Util;
-using DorveTia.Core.IO;
 using DorveTia.Core.Services;
 using DorveTia.IO.Packet;
 
