@@ -177,6 +177,7 @@ namespace DorveTia.IO.Dlf
                     }
                     if (!File.Exists(filePathOfTmp))
                     {
+                        Directory.CreateDirectory(Path.GetDirectoryName(filePathOfTmp));
                         using (var unZipFileStream = new FileStream(filePathOfTmp, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
                         {
                             zip.ExtractFile(i, unZipFileStream);
@@ -822,7 +823,7 @@ namespace DorveTia.IO.Dlf
                                 if (hasPacketHeaders != null)
                                 {
                                     //如果包已经构建过直接跳过
-                                    var packetHeaderKey = new Tuple<long, long>(fileId, packetIndex);
+                                    var packetHeaderKey = new Tuple<long, long>(curFileId, packetIndex);
                                     if (hasPacketHeaders.Contains(packetHeaderKey))
                                     {
                                         pos += packLength;
