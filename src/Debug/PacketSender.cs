@@ -41,7 +41,7 @@ namespace DorveTia.IO.Debug
             double flongitude = Longitude;
             double flo1 = flongitude / 100000;
             string strblon = flo1.ToString("000.00000");
-            if (Longitude > 0)
+            if (Longitude >= 0)
                 strblon = "+" + strblon;
             char[] clon = strblon.Replace(".", string.Empty).ToCharArray();
             foreach (char chr in clon)

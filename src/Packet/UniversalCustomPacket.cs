@@ -72,10 +72,9 @@ namespace DorveTia.IO.Packet
                 throw new NullReferenceException("Message buffer is null.");
             }
 
-            // The size check counts characters, not UTF-8 bytes, so non-ASCII text can be longer
-            // than reserved and make BlockCopy throw.
             int currentTotalLength = StructConverter.SizeOf(header) + StructConverter.SizeOf(payload);
-            if (msg.Length < extendedMsg.Length + currentTotalLength)
+            int extMsgLength = Encoding.UTF8.GetByteCount(extendedMsg);
+            if (msg.Length < extMsgLength + currentTotalLength)
             {
                 throw new ArgumentException("Message buffer does not meet the requirement.");
             }
@@ -86,9 +85,9 @@ namespace DorveTia.IO.Packet
             if (!string.IsNullOrEmpty(extendedMsg))
             {
                 // Overwrites any Length the caller set. The value is the struct sizes plus the
-                // character count.
-                header.Length = (UInt16)(currentTotalLength + extendedMsg.Length);
-                payload.EventInfo.ExtMsgLen = (UInt16)extendedMsg.Length;
+                // UTF-8 byte count.
+                header.Length = (UInt16)(currentTotalLength + extMsgLength);
+                payload.EventInfo.ExtMsgLen = (UInt16)extMsgLength;
             }
             else
             {
@@ -237,7 +236,7 @@ namespace DorveTia.IO.Packet
         {
             // The buffer is sized from the whole UcPacket struct, while the callee checks header
             // plus payload sizes separately; the two must agree or the check throws.
-            int length = StructConverter.SizeOf(packet) + extendedMsg.Length;
+            int length = StructConverter.SizeOf(packet) + Encoding.UTF8.GetByteCount(extendedMsg);
             byte[] msg = new byte[length];
             try
             {
@@ -261,7 +260,7 @@ namespace DorveTia.IO.Packet
         /// <returns>返回自定义消息的字节数组</returns>
         public static byte[] GetAutoServicePacket(UcPacketHeader header, UcPacketPayload payload, string extendedMsg = "")
         {
-            int length = StructConverter.SizeOf(header) + StructConverter.SizeOf(payload) + extendedMsg.Length;
+            int length = StructConverter.SizeOf(header) + StructConverter.SizeOf(payload) + Encoding.UTF8.GetByteCount(extendedMsg);
             byte[] msg = new byte[length];
             try
             {
@@ -319,7 +318,7 @@ namespace DorveTia.IO.Packet
                 TimeStamp = timeStamp
             };
 
-            int length = StructConverter.SizeOf(header) + StructConverter.SizeOf(payload) + extendedMsg.Length;
+            int length = StructConverter.SizeOf(header) + StructConverter.SizeOf(payload) + Encoding.UTF8.GetByteCount(extendedMsg);
             byte[] msg = new byte[length];
             try
             {
@@ -386,9 +385,9 @@ namespace DorveTia.IO.Packet
             }
             else if (logCode >= MinEventLogCode && logCode <= MaxEventLogCode)//CU的Event帧
             {
-                // Sized by character count. The callee cuts the text to 20 characters, so any
-                // extra bytes stay zero.
-                msg = new byte[14 + extendedMsg.Length];
+                // Sized by UTF-8 byte count. The callee cuts the text to 20 bytes, so any extra
+                // bytes stay zero.
+                msg = new byte[14 + Encoding.UTF8.GetByteCount(extendedMsg)];
                 int length = GetCuEventFrame(logCode, timestamp, ref msg, extendedMsg);
                 return length > 0 ? msg : null;
             }
@@ -461,23 +460,24 @@ namespace DorveTia.IO.Packet
         /// <returns></returns>
         private static int GetCuEventFrame(UInt16 eventCode, Int64 timestamp, ref byte[] msg, string extendedMsg = "")
         {
-            // The 20-character cut is applied before the buffer check, so overlong text is
-            // accepted and shortened rather than rejected.
-            if (extendedMsg.Length > MaxEventInfoSize)
-                extendedMsg = extendedMsg.Substring(0, MaxEventInfoSize);//事件消息的消息体不能超过20字节
+            // The 20-byte cut is applied before the buffer check, so overlong text is accepted and
+            // shortened rather than rejected.
+            byte[] eventInfo = Encoding.UTF8.GetBytes(extendedMsg);
+            if (eventInfo.Length > MaxEventInfoSize)
+                Array.Resize(ref eventInfo, MaxEventInfoSize);//事件消息的消息体不能超过20字节
 
             if (msg == null)
             {
                 throw new NullReferenceException("Message buffer is null.");
             }
-            if (msg.Length < extendedMsg.Length + PacketHeader.PacketHeaderSize + 2)//2字节的logCode
+            if (msg.Length < eventInfo.Length + PacketHeader.PacketHeaderSize + 2)//2字节的logCode
             {
                 throw new ArgumentException("Message buffer does not meet the requirement.");//消息长度不符合要求
             }
 
             UcPacketHeader header = new UcPacketHeader
             {
-                Length = (UInt16)(14 + extendedMsg.Length),
+                Length = (UInt16)(14 + eventInfo.Length),
                 MessageId = eventCode,
                 TimeStamp = timestamp
             };
@@ -485,7 +485,7 @@ namespace DorveTia.IO.Packet
             CuEventFrame pkt = new CuEventFrame
             {
                 EventCode = eventCode,
-                EventInfo = Encoding.UTF8.GetBytes(extendedMsg)
+                EventInfo = eventInfo
             };
 
             int size, offset = 0;
@@ -503,12 +503,10 @@ namespace DorveTia.IO.Packet
                     msg[offset++] = (byte)(eventCode >> (8 * i));
                 }
 
-                if (extendedMsg.Length > 0)
+                if (eventInfo.Length > 0)
                 {
-                    // Copies only as many UTF-8 bytes as there are characters, so a multi-byte
-                    // character is cut off partway.
-                    Buffer.BlockCopy(Encoding.UTF8.GetBytes(extendedMsg), 0, msg, offset, extendedMsg.Length);
-                    offset += extendedMsg.Length;
+                    Buffer.BlockCopy(eventInfo, 0, msg, offset, eventInfo.Length);
+                    offset += eventInfo.Length;
                 }
 
                 //将时间戳写入消息头的7-12个byte
