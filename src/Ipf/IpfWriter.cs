@@ -481,7 +481,7 @@ namespace DorveTia.IO.Ipf
 						StructConverter.StructToBytes(currentSegment.FixedPart, ref buffer);
 						_writer.Write(buffer, 0, 17452);
 
-						currentSegment.FixedPart.StartOffset = (int)_writer.BaseStream.Position;
+						currentSegment.FixedPart.StartOffset = fileHeader.SegmentIndexOffsets[fileHeader.FixedPart.SizeOfSegment - 1];
 					}
 
 					currentBlock.ReInitialize();

@@ -425,7 +425,7 @@ namespace DorveTia.IO.Ipf.v4
                     fileHeader.SegmentIndexOffsets[fileHeader.FixedPart.SizeOfSegment++] = (int)fileStream.Position;
                     StructConverter.StructToBytes(currentSegment.FixedPart, ref buffer);
                     fileStream.Write(buffer, 0, 17452);
-                    currentSegment.FixedPart.StartOffset = (int)fileStream.Position;
+                    currentSegment.FixedPart.StartOffset = fileHeader.SegmentIndexOffsets[fileHeader.FixedPart.SizeOfSegment - 1];
                 }
                 currentBlock.ReInitialize();
                 currentBlock.FixedPart.BeginTime = newestTimeStamp;

@@ -317,7 +317,7 @@ namespace DorveTia.IO.Ipf.v5
                     fileHeader.SegmentIndexOffsets[fileHeader.FixedPart.SizeOfSegment++] = (int)fileStream.Position;
                     StructConverter.StructToBytes(currentSegment.FixedPart, ref buffer);
                     fileStream.Write(buffer, 0, SegmentIndexSize);
-                    currentSegment.FixedPart.StartOffset = (int)fileStream.Position;
+                    currentSegment.FixedPart.StartOffset = fileHeader.SegmentIndexOffsets[fileHeader.FixedPart.SizeOfSegment - 1];
                 }
                 currentBlock.ReInitialize();
                 currentBlock.FixedPart.BeginTime = newestTimeStamp;
@@ -848,14 +848,14 @@ namespace DorveTia.IO.Ipf.v5
         {
             if (!this.disposed)
             {
+                if (disposing)
+                {
+                    this.Close();
+                }
                 if (this._updateLock != null)
                 {
                     this._updateLock.Dispose();
                     this._updateLock = null;
-                }
-                if (disposing)
-                {
-                    this.Close();
                 }
             }
             this.disposed = true;
