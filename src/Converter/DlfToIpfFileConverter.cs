@@ -159,10 +159,8 @@ namespace DorveTia.IO.Converter {
             this.convertArgs.CurrentFileSize = 0;
             //2 计算新文件的存储路径及名称
             if (!string.IsNullOrEmpty(SavePath)) {
-                // The substring keeps its leading backslash, so the joined path holds a doubled
-                // separator, which Windows treats as one.
-                string fs = dir.Substring(dir.LastIndexOf('\\'));
-                dir = SavePath + "\\" + fs;
+                string fs = Path.GetFileName(dir);
+                dir = Path.Combine(SavePath, fs);
             }
             // Picks a name that does not exist yet, so an earlier conversion is never overwritten.
             this.ipfFileName = FileConverterUtil.NamingIpf(dir, FileConvertType.Dlf2Ipf);
@@ -259,7 +257,7 @@ namespace DorveTia.IO.Converter {
                                 // Only the first bad packet of a run records its position, so the
                                 // rewind goes to where the run began.
                                 if (lastSuccessfulPacketPos == 0) {
-                                    lastSuccessfulPacketPos = dlfReader.GetPosition();
+                                    lastSuccessfulPacketPos = dlfReader.GetPosition() - readLength;
                                 }
                                 exceptionPacketCount++;
                             }
@@ -273,6 +271,7 @@ namespace DorveTia.IO.Converter {
                                 if (PacketHeader.IsNeedTimeAdjustMessageId(this.packetHeader.MessageId)) {
                                     long curPos = dlfReader.GetPosition();
                                     dlfReader.GotoPosition(lastSuccessfulPacketPos);
+                                    readLength = dlfReader.Next(ref buffer, 0);
                                     while (dlfReader.GetPosition() < curPos) {
                                         if (PacketHeader.IsNeedTimeAdjustMessageId(this.packetHeader.MessageId)) {
                                             SetPacketTimestamp(buffer, lastTimeStamp);
@@ -390,8 +389,8 @@ namespace DorveTia.IO.Converter {
             this.convertArgs.CurrentFileSize = 0;
             //2 计算新文件的存储路径及名称
             if (!string.IsNullOrEmpty(SavePath)) {
-                string fs = dir.Substring(dir.LastIndexOf('\\'));
-                dir = SavePath + "\\" + fs;
+                string fs = Path.GetFileName(dir);
+                dir = Path.Combine(SavePath, fs);
             }
             this.ipfFileName = FileConverterUtil.NamingIpf(dir, FileConvertType.Dlf2Ipf);
 
@@ -411,8 +410,6 @@ namespace DorveTia.IO.Converter {
             long lastSuccessfulPacketPos = 0;
 
             try {
-                // The first writer gets the source file name; writers created for split files do
-                // not.
                 IpfWriterV4 ipfWriter = new IpfWriterV4(fileName);
                 ipfWriter.Open(this.ipfFileName, null);
 
@@ -466,7 +463,7 @@ namespace DorveTia.IO.Converter {
                             if (exceptionPacketCount > MaxExceptionPacketNum) {
                                 LoggingService.Info("Splite file cause by:" + string.Format("{0:X000}", this.packetHeader.MessageId));
                                 ipfWriter.Close();
-                                ipfWriter = new IpfWriterV4();
+                                ipfWriter = new IpfWriterV4(fileName);
                                 string ipfWriterNew = FileConverterUtil.NamingIpf(dir, FileConvertType.Dlf2Ipf);
                                 ipfWriter.Open(ipfWriterNew, null);
                                 lastTimeStamp = 0;
@@ -476,7 +473,7 @@ namespace DorveTia.IO.Converter {
                             }
                             else {
                                 if (lastSuccessfulPacketPos == 0) {
-                                    lastSuccessfulPacketPos = dlfReader.GetPosition();
+                                    lastSuccessfulPacketPos = dlfReader.GetPosition() - readLength;
                                 }
                                 exceptionPacketCount++;
                             }
@@ -488,11 +485,12 @@ namespace DorveTia.IO.Converter {
                                 if (PacketHeader.IsNeedTimeAdjustMessageId(this.packetHeader.MessageId)) {
                                     long curPos = dlfReader.GetPosition();
                                     dlfReader.GotoPosition(lastSuccessfulPacketPos);
+                                    readLength = dlfReader.Next(ref buffer, 0);
                                     while (dlfReader.GetPosition() < curPos) {
                                         if (PacketHeader.IsNeedTimeAdjustMessageId(this.packetHeader.MessageId)) {
                                             SetPacketTimestamp(buffer, lastTimeStamp);
                                         }
-                                        int ret = 0;
+                                        int ret = ipfWriter.Write(buffer, 0, readLength, (uint)(dlfReader.GetPosition() - readLength), null, 0, 0);
                                         if (ret == ErrorPacket) {
                                             LoggingService.Error("Found bad gps packet.");
                                             continue;
@@ -534,6 +532,7 @@ namespace DorveTia.IO.Converter {
                       (uint)this.packetHeader.MessageId, buffer, HeaderLengthWithTime, (uint)(readLength * 8));
                             }
 
+                            readLength = ipfWriter.Write(buffer, 0, readLength, (uint)(dlfReader.GetPosition() - readLength), null, 0, (ushort)(SubId_PackIdNo >> 16));
                             if (readLength == ErrorPacket) {
                                 LoggingService.Error("Bad Gps packet.");
                                 continue;
@@ -549,7 +548,7 @@ namespace DorveTia.IO.Converter {
                                 ipfWriter.Close();
                                 // fileIndex starts at 0, so the first split file is numbered 0001.
                                 fileIndex++; 
-                                ipfWriter=new IpfWriterV4();
+                                ipfWriter=new IpfWriterV4(fileName);
                                 string ipfWriterNew = FileConverterUtil.NamingIpx(dir, FileConvertType.Dlf2Ipx,fileIndex);//在ipf后缀就改为了ipx
                                 ipfWriter.Open(ipfWriterNew, null);
                             }

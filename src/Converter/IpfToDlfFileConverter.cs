@@ -63,8 +63,8 @@ namespace DorveTia.IO.Converter {
                 IpfToDlfFileConverter.IpfSrcFileExt.Length);
             //2 计算新文件的存储路径及名称
             if (!string.IsNullOrEmpty(SavePath)) {
-                string fs = dir.Substring(dir.LastIndexOf('\\'));
-                dir = SavePath + "\\" + fs;
+                string fs = Path.GetFileName(dir);
+                dir = Path.Combine(SavePath, fs);
             }
             DlfWriter dlfWriter = null;
 

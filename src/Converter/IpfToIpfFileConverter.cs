@@ -102,6 +102,7 @@ namespace DorveTia.IO.Converter
 
                 // Stays 0 if the header reader fails, so timestamps are then written unshifted.
                 long timeOffset = 0;
+                byte version = 0;
 
                 reader = IpfReaderManager.CreateReader(fileName,
                     "IpfToIpfFileConverter-ConvertToIpf()");
@@ -116,6 +117,7 @@ namespace DorveTia.IO.Converter
                         ipfWriter.SetComputerTime(reader.GetComputerTime());
                         ipfWriter.SetImsi(reader.GetImsi());
                         timeOffset = reader.GetTimeOffset();
+                        version = reader.GetVersion();
                     }
                 }
                 catch (Exception)
@@ -179,7 +181,7 @@ namespace DorveTia.IO.Converter
                         }
 
                         //TimeStamp Offset 조정 (buf+12)
-                        if (reader.GetVersion() <= FileInfo.FileHeader.VERSION_2)
+                        if (version <= FileInfo.FileHeader.VERSION_2)
                         {
                             long org_time = packetHeader.TimeStamp;
                             long new_time = org_time + timeOffset;

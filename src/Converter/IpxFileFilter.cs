@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Diagnostics;
 using System.IO;
 using Microsoft.Win32.SafeHandles;
@@ -64,7 +65,6 @@ namespace DorveTia.IO.Converter
         private System.IO.Stream DlffileStream;
 
         private System.String dlfFileName;
-        private System.String dlffilename;
 
         private ushort subid;
 
@@ -204,6 +204,61 @@ namespace DorveTia.IO.Converter
                 }
             }
 
+        }
+
+        /// <summary>
+        /// 将dlf文件索引为同目录下的ipx文件；成功返回null，失败返回错误信息。
+        /// </summary>
+        public string ConvertFile(string fileName, string baseDir)
+        {
+            if (string.IsNullOrEmpty(fileName)
+                || !(fileName.EndsWith(DlfFileExt, StringComparison.OrdinalIgnoreCase)
+                     || fileName.EndsWith(".mdm", StringComparison.OrdinalIgnoreCase)))
+            {
+                return null;
+            }
+            if (!File.Exists(fileName))
+            {
+                return "File not exists :" + Path.GetFileName(fileName);
+            }
+            if (!this.isLogCodeFilter)
+            {
+                this.logmaskSearcher.SetFilterLogmask(Enumerable.Range(0, 0x10000).Select(id => (uint)id));
+            }
+            this.timeOffset = 0;
+            this.sourceFileName = fileName;
+            this.fileNameWithoutExtension = Path.Combine(Path.GetDirectoryName(fileName), Path.GetFileNameWithoutExtension(fileName));
+            this.ipxFilterFile = this.fileNameWithoutExtension + IpxFileExt;
+            this.dlfFilterFile = this.fileNameWithoutExtension + "_filter" + DlfFileExt;
+            this.Initialization(fileName);
+            this.ipfWriteridx = new IpfWriterV4(this.isLogCodeFilter ? this.dlfFilterFile : fileName);
+            DlfBufferReader inputFileBuf = new DlfBufferReader();
+            MemoryStream dlfStream = new MemoryStream();
+            try
+            {
+                this.ipfWriteridx.Open(this.ipxFilterFile);
+                inputFileBuf.Open(fileName, true);
+                if (this.IsTimeOffsetNeed)
+                    this.findGpsPacket(inputFileBuf, this.ipfWriteridx);
+                string result = this.ConvertToIpfIdxDo(inputFileBuf, dlfStream);
+                if (this.isLogCodeFilter)
+                {
+                    File.WriteAllBytes(this.dlfFilterFile, dlfStream.ToArray());
+                }
+                return result == null ? "Write ipx file error" : null;
+            }
+            catch (Exception e)
+            {
+                LoggingService.Error(e);
+                return string.Empty;
+            }
+            finally
+            {
+                inputFileBuf.Close();
+                this.ipfWriteridx.Close(this.convertedPacketNum);
+                this.convertedPacketNum = 0;
+                this.CloseModifyDlf();
+            }
         }
         private int extendDataLength = 2;
         private UInt32 subId = 0;//subid
@@ -380,11 +435,10 @@ namespace DorveTia.IO.Converter
             if (dlfwrite == null)
             {
                 // Opened once and kept; CloseModifyDlf must run to release it.
-                dlfwrite = new FileStream(this.dlffilename, FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, FileShare.ReadWrite);
+                dlfwrite = new FileStream(this.sourceFileName, FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, FileShare.ReadWrite);
             }
-            // The write goes at the reader's current position, so the first 12 bytes of timeBuffer
-            // land there.
-            long tmpOffsetInFile = dlfReader.GetPosition();
+            // The reader sits after the packet; its length is in the first 2 bytes of timeBuffer.
+            long tmpOffsetInFile = dlfReader.GetPosition() - BitConverter.ToUInt16(timeBuffer, 0);
             dlfwrite.Seek(tmpOffsetInFile, SeekOrigin.Begin);
             dlfwrite.Write(timeBuffer, 0, 12);
         }
@@ -538,7 +592,7 @@ namespace DorveTia.IO.Converter
                 // earliest packet of the run.
                 if (this.breakPosition == 0)
                 {
-                    this.breakPosition = dlfReader.GetPosition();
+                    this.breakPosition = dlfReader.GetPosition() - length;
                 }
                 this.exceptionPacketNum++;
                 return 1;
@@ -586,10 +640,8 @@ namespace DorveTia.IO.Converter
                         }
                         this.subid = (ushort)(this.subId >> 16);
                         extendData = new byte[2];
-                        // The offset and the length passed to Write come from the current packet's
-                        // length, not adjustLength.
-                        this.offsetInFile = (UInt32)(dlfReader.GetPosition() - length);
-                        int convRes = this.ipfWriteridx.Write(this.adjustBuffer, 0, length, this.offsetInFile, this.extendData, this.extendDataLength, this.subid);
+                        this.offsetInFile = (UInt32)(dlfReader.GetPosition() - adjustLength);
+                        int convRes = this.ipfWriteridx.Write(this.adjustBuffer, 0, adjustLength, this.offsetInFile, this.extendData, this.extendDataLength, this.subid);
                         if (convRes <= 0)
                         {
                             return 2;
