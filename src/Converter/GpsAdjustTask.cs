@@ -506,7 +506,7 @@ namespace DorveTia.IO.Converter
                 if (isBeginFirstWithGps && gpsEntryLeft != null && gpsEntryLeft.Timestamp != 0 && gpsEntryLeft.Longtitude > 0 && gpsEntryLeft.Latitude > 0)
                 {
                     isBeginFirstWithGps = false;
-                    bool isSerial = IsContinousGpsPoint((int)gpsEntryLeft.Timestamp, gpsEntryLeft.Longtitude, gpsEntryLeft.Latitude,
+                    bool isSerial = IsContinousGpsPoint(gpsEntryLeft.Timestamp, gpsEntryLeft.Longtitude, gpsEntryLeft.Latitude,
                                                         _beginTimestamp, _beginLongitude, _beginLatitude);
                     if (!isSerial)
                     {
@@ -529,7 +529,7 @@ namespace DorveTia.IO.Converter
                         if (gpsEntry1 != null && gpsEntry1.Timestamp != 0 && gpsEntry1.Longtitude > 0 && gpsEntry1.Latitude > 0)
                         {
                             isLastHaveGps = true;
-                            bool isSerial = IsContinousGpsPoint((int)gpsEntry1.Timestamp, gpsEntry1.Longtitude, gpsEntry1.Latitude,
+                            bool isSerial = IsContinousGpsPoint(gpsEntry1.Timestamp, gpsEntry1.Longtitude, gpsEntry1.Latitude,
                                                                 _endTimestamp, _endLongitude, _endLatitude);
                             if (!isSerial)
                             {
@@ -1000,10 +1000,10 @@ namespace DorveTia.IO.Converter
                 }
 
                 //补齐两秒间隔之间的Gps列表
-                int num = (int)((GpsEntriesLeft[i].Timestamp - GpsEntriesLeft[i - 1].Timestamp) / 500000);
+                int num = (int)((GpsEntriesLeft[i].Timestamp - GpsEntriesLeft[i - 1].Timestamp - 1) / 500000);
                 for (int k = 0; k < num; k++)
                 {
-                    GpsEntry gpsInsert = new GpsEntry(GpsEntriesLeft[i].Timestamp + (k + 1) * 500000, 0, 0);
+                    GpsEntry gpsInsert = new GpsEntry(GpsEntriesLeft[i - 1].Timestamp + (k + 1) * 500000, 0, 0);
                     GpsEntriesLeft.Add(gpsInsert);
                 }
                 GpsEntriesLeft.Sort();

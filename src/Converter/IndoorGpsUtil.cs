@@ -29,7 +29,7 @@ namespace DorveTia.IO.Converter
         public void ConvertIpfToIpx(string ipfFileName)
         {
             // Ipf 2 Dlf
-            string dlfFileName = ChangeFileNameExt(ipfFileName, "dlf");
+            string dlfFileName = Path.ChangeExtension(ipfFileName, null);
             IpfToDlfFileConverter converter = new IpfToDlfFileConverter();
             converter.ConvertFile(ipfFileName, null);
 
@@ -47,6 +47,7 @@ namespace DorveTia.IO.Converter
             int dotPos = fileName.LastIndexOf('.');
             if (dotPos < 0)
             {
+                fileName += ".";
                 dotPos = fileName.Length;
             }
             else
@@ -119,7 +120,7 @@ namespace DorveTia.IO.Converter
                     #region Gps Item
                     if (GPSPacket.IsGpsMessageId(packetHeader.MessageId))
                     {
-                        bool retGps = GPSPacket.Parse(gpsPacket, buffer, 0, packetHeader);
+                        bool retGps = GPSPacket.Parse(gpsPacket, buffer, 12, packetHeader);
                         if (retGps)
                         {
                             mGpsItems.Add(GpsItem.FromPacket(gpsPacket));

@@ -131,7 +131,7 @@ namespace DorveTia.IO.Src.Trp
         /// <param name="dataPath"></param>
         private void GetGPSFile(string dataPath)
         {
-            var GPSFilePath = dataPath + @"\trp\positions\wptrack.xml";
+            var GPSFilePath = Path.Combine(dataPath, "trp", "positions", "wptrack.xml");
             var trkpts = Trkpt.GetGPSFile(GPSFilePath);
             foreach (var trkpt in trkpts)
             {
@@ -144,7 +144,7 @@ namespace DorveTia.IO.Src.Trp
 
         private void GetContent(string dataPath)
         {
-            var GPSFilePath = dataPath + @"\trp\content.xml";
+            var GPSFilePath = Path.Combine(dataPath, "trp", "content.xml");
             var content = ContentTime.GetContent(GPSFilePath);
             //系统开始时间对应时间戳
             _logtimestamp = (long)((content.StartTime.Time.ToUniversalTime() - _systemBeginTime).TotalMilliseconds * 1000d);
@@ -173,7 +173,7 @@ namespace DorveTia.IO.Src.Trp
             _logFilesFileInfos = dirInfo.GetFiles("*.log", SearchOption.AllDirectories);
 
             // Output goes into a subfolder named after the archive, created if absent.
-            _dlfFilePath = _dlfFilePath + @"\"+Path.GetFileNameWithoutExtension(_trpFilePath);
+            _dlfFilePath = Path.Combine(_dlfFilePath, Path.GetFileNameWithoutExtension(_trpFilePath));
             if (!Directory.Exists(_dlfFilePath))
             {
                 Directory.CreateDirectory(_dlfFilePath);
@@ -184,7 +184,7 @@ namespace DorveTia.IO.Src.Trp
                 {
                     // Decompressed logs are written beside the source with a .log2 extension;
                     // failures of one log are swallowed so the rest still convert.
-                    var logfileName = fileInfo.DirectoryName + @"\" + Path.GetFileNameWithoutExtension(fileInfo.FullName) + ".log2";
+                    var logfileName = Path.Combine(fileInfo.DirectoryName, Path.GetFileNameWithoutExtension(fileInfo.FullName) + ".log2");
                     FileUtil.DecompressFile(fileInfo.FullName, logfileName);
                     FileInfo info = new FileInfo(logfileName);
                     DlfWrite(info);
@@ -218,7 +218,7 @@ namespace DorveTia.IO.Src.Trp
                 {
                     // The last three folder names become part of the output file name, so logs
                     // stored fewer than five levels deep are skipped.
-                    string[] str = fileInfo.Directory.ToString().Split(new char[] { '\\' });
+                    string[] str = fileInfo.Directory.ToString().Split(new char[] { Path.DirectorySeparatorChar });
 
                     if (str.Length < 5)
                     {
@@ -232,7 +232,7 @@ namespace DorveTia.IO.Src.Trp
                     fileName = "DorveTia_" + DateTime.Now.ToString("yyyyMMdd") + "_" + indexRandom.Next(1000, 10000) + "_" + str[str.Length - 3] + "_" + str[str.Length - 2] + "_" + str[str.Length - 1];
                     while (true)
                     {
-                        if (System.IO.File.Exists(_dlfFilePath + @"\" + fileName))
+                        if (System.IO.File.Exists(Path.Combine(_dlfFilePath, fileName)))
                         {
                             fileName = "DorveTia_" + DateTime.Now.ToString("yyyyMMdd") + "_" + indexRandom.Next(1000, 10000) + "_" + str[str.Length - 3] + "_" + str[str.Length - 2] + "_" + str[str.Length - 1];
                             continue;
@@ -271,7 +271,7 @@ namespace DorveTia.IO.Src.Trp
 
                     // OpenOrCreate on a fresh random name; the file is closed in finally even if
                     // reading fails.
-                    FileStream fsWrite = new FileStream(_dlfFilePath + @"\" + fileName + ".dlf", FileMode.OpenOrCreate);
+                    FileStream fsWrite = new FileStream(Path.Combine(_dlfFilePath, fileName + ".dlf"), FileMode.OpenOrCreate);
 
 
                     try
@@ -340,7 +340,7 @@ namespace DorveTia.IO.Src.Trp
                     // useful.
                     if (_dCount == 0)//解析后为空，则删除解析文件
                     {
-                       FileInfo fileInfo1=new FileInfo(_dlfFilePath + @"\" + fileName + ".dlf");
+                       FileInfo fileInfo1=new FileInfo(Path.Combine(_dlfFilePath, fileName + ".dlf"));
                        fileInfo1.Delete();
                     }
                 }
@@ -516,8 +516,8 @@ namespace DorveTia.IO.Src.Trp
             {
                 int gpsIndex = -1;
 
-                // The first match binary-searches the track; after that the cursor only moves
-                // forward one point per insertion.
+                // The first match binary-searches the track; after that the cursor moves forward
+                // one point per insertion and past points that fell behind the packets.
                 if (_mLastGpsIndex == -1)
                 {
                     gpsIndex = LocateToTime(mPacketHeader.TimeStamp + _lastTimeStamp);
@@ -535,6 +535,11 @@ namespace DorveTia.IO.Src.Trp
                 {
                     return;
                 } // 查找不到对应GPS条目则说明数据包超出了GPS条目之外
+
+                while (gpsIndex < _mGpsItems.Count - 1 && _mGpsItems[gpsIndex].Timestamp - (mPacketHeader.TimeStamp + _lastTimeStamp) <= -200000)
+                {
+                    gpsIndex++;
+                }
 
                 long diff = _mGpsItems[gpsIndex].Timestamp - (mPacketHeader.TimeStamp+ _lastTimeStamp);
                 // A GPS point is written only when it lies between 200 ms before and 800 ms after
