@@ -135,11 +135,7 @@ namespace DorveTia.IO.Ipf
 
                 int freeBit = (8 - beginBit%8);
                 int target_currentBytePosition = beginBit/8;
-                targetBytePosition = target_currentBytePosition + byteNum - 1;
-                if (freeBit == 0 || freeBit == 8)
-                {
-                    targetBytePosition++;
-                }
+                targetBytePosition = (end - 1)/8;
 
                 sourceBytePosition = offsetBit/8;
                 for (int i = 0; i < byteNum; i++)
@@ -184,7 +180,7 @@ namespace DorveTia.IO.Ipf
             }
 
             // Clears the bits after the copied run in the last byte.
-            int surplusBit = (end + offsetBit)%8;
+            int surplusBit = end%8;
             if (surplusBit != 0)
                 target[targetBytePosition] = (byte) (target[targetBytePosition] & BitConst1[surplusBit - 1]);
         }

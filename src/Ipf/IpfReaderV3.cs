@@ -705,7 +705,7 @@ namespace DorveTia.IO.Ipf
             {
                 return false;
             }
-            return IpfLogFetcher.IsBcchSib(data, 0, length, msgId);
+            return IpfLogFetcher.IsBcchSib(data, offset, length, msgId);
         }
 
         public int ReadSib(int index, byte[] data, ref List<SibMessage> sibMessages, out ushort messageId)
@@ -854,8 +854,8 @@ namespace DorveTia.IO.Ipf
                 }
                 else
                 {
-                    this.fileStream.Seek((long)DorveTia.IO.Ipf.FileInfo.Constants.FirstPacketOffset, SeekOrigin.Begin);
-                    num2 = -1;
+                    this.fileStream.Seek((long)(Constants.FileHeaderSize + Constants.SegmentIndexSize), SeekOrigin.Begin);
+                    num2 = 0;
                 }
             }
             while (num2 < index)
@@ -1101,7 +1101,7 @@ namespace DorveTia.IO.Ipf
                 {
                     return new DateTime(0x7bc, 1, 6);
                 }
-                return DateTime.FromBinary(this.fileHeader.FixedPart.RecordingTime);
+                return PacketHeader.MSTimestampToDateTime(this.fileHeader.FixedPart.RecordingTime);
             }
         }
 

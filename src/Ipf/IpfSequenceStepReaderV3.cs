@@ -859,7 +859,7 @@ namespace DorveTia.IO.Ipf
         /// <returns>return file recorded time</returns>
         public DateTime GetRecordTime()
         {
-            return DateTime.FromBinary(fileHeader.FixedPart.RecordingTime);
+            return PacketHeader.MSTimestampToDateTime(fileHeader.FixedPart.RecordingTime);
         }
 
         /// <summary>
@@ -960,7 +960,7 @@ namespace DorveTia.IO.Ipf
         /// </summary>
         public DateTime EndTime
         {
-            get { return PacketHeader.MSTimestampToDateTime(fileHeader.FixedPart.EndTime); }
+            get { return PacketHeader.MSTimestampToDateTime(EndTimestamp()); }
         }
 
         /// <summary>
@@ -1015,7 +1015,7 @@ namespace DorveTia.IO.Ipf
                 blockIndexes = null;
             }
             
-            fileHeader.Dispose();
+            fileHeader?.Dispose();
             fileHeader = null;
             reader = null;
             fileStream = null;

@@ -58,7 +58,7 @@ namespace DorveTia.IO.Ipf
                 return ipfLogFetcherSib.ExtractSib(data, beginIndex, packetLength, sibBuffer, ref sibMessages);
             }
 
-            if (ipfLogFetcherSib.IsSequencePacket(data, beginIndex))
+            if (ipfLogFetcherSib.IsSequencePacket(data, beginIndex) && !ipfLogFetcherSib.IsLastPacket(data, beginIndex))
             {
                 // A continuation with nothing stored before it has no start to attach to and is
                 // dropped.

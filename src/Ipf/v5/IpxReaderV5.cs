@@ -637,7 +637,7 @@ namespace DorveTia.IO.Ipf.v5
             {
                 return false;
             }
-            return IpfLogFetcher.IsBcchSib(data, 0, length, messageId);
+            return IpfLogFetcher.IsBcchSib(data, offset, length, messageId);
         }
 
         /// <summary>
@@ -1540,7 +1540,7 @@ namespace DorveTia.IO.Ipf.v5
             lock (lockobject)
             {
                 MD5 md5 = new MD5CryptoServiceProvider();
-                fileStream.Seek(26024, SeekOrigin.Begin);
+                fileStream.Seek(FileHeaderLength, SeekOrigin.Begin);
                 byte[] hashGiven;
                 try
                 {
@@ -1722,7 +1722,7 @@ namespace DorveTia.IO.Ipf.v5
                     return new DateTime(1980, 1, 6);
                 }
 
-                return DateTime.FromBinary(fileHeader.FixedPart.RecordingTime);
+                return PacketHeader.MSTimestampToDateTime(fileHeader.FixedPart.RecordingTime);
             }
         }
         public long GetComputerTime()
@@ -2418,7 +2418,7 @@ namespace DorveTia.IO.Ipf.v5
 
             #region get message index
 
-            indexOfFilterPacket = segmentno * Constants.MaxBlockCountPerSegment
+            indexOfFilterPacket = segmentno * Constants.MaxBlockCountPerSegment * Constants.MaxPacketCountOfBlock
                 + blockno * (Constants.MaxPacketCountOfBlock);
             for (int i = 0; i < Constants.MaxPacketCountOfBlock; i++)
             {

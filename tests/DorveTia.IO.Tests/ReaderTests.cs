@@ -1,0 +1,340 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DorveTia.IO.Debug;
+using DorveTia.IO.Ipf;
+using DorveTia.IO.Ipf.v5;
+using DorveTia.IO.Packet;
+using Xunit;
+
+// The reader tests set the process-wide PacketHeader.TimeZoneHours.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DorveTia.IO.Tests
+{
+    public class ReaderTests : IDisposable
+    {
+        const int Lat = 3990000, Lon = 11630000, Big = 65280 + 400;
+        static readonly long T0 = PacketHeader.DateTimeToCount(new DateTime(2020, 1, 1));
+        static readonly long Tz = 8 * PacketHeader.TimeStampCountOfHour;
+        static readonly byte[] Imsi = System.Text.Encoding.ASCII.GetBytes("460001234567890\0\0");
+        readonly string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+
+        public ReaderTests()
+        {
+            Directory.CreateDirectory(dir);
+            PacketHeader.TimeZoneHours = 8;
+        }
+
+        public void Dispose()
+        {
+            PacketHeader.TimeZoneHours = 0;
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+
+        static long Ts(int i) => T0 + i * 1000000L;
+
+        static ushort Id(int i) => i == 1 || i == 3 ? (ushort)0x1FF1 : i >= 10 && i < 14 ? (ushort)0x412F : i % 7 == 0 ? (ushort)0xB821 : (ushort)0xB800;
+
+        // Packet i: GPS fixes at 1 and 3, the SIB packets at 10-13, 0xB821 every 7th, else 0xB800.
+        static byte[] Pkt(int i)
+        {
+            byte[] p;
+            if (Id(i) == 0x1FF1)
+            {
+                p = new byte[47];
+                PacketSender.NewGPSPacket(Ts(i) / 1250, Lat + (i == 3 ? 50 : 0), Lon, ref p);
+                return p;
+            }
+            if (Id(i) == 0x412F)
+            {
+                p = SibPkt(i - 10);
+            }
+            else
+            {
+                p = new byte[16 + i % 5];
+                for (int j = 12; j < p.Length; j++) p[j] = (byte)(i * 31 + j);
+            }
+            PacketHeader.FillData(p, 0, (short)p.Length, Id(i), Ts(i));
+            return p;
+        }
+
+        // k = 0: complete SIB list (type 3, 12 bits 0xABC; type 5, 20 bits 0x5A5A5); 1, 2, 3: first,
+        // subsequent and last segment of a type 7 SIB, 222 bits each (SegBit); set bits follow every run.
+        static byte[] SibPkt(int k)
+        {
+            var p = new byte[50];
+            p[12] = 0x04;
+            Bits(p, 43, new[] { 7, 1, 2, 10 }[k], 4);
+            int end = 278;
+            if (k == 0)
+            {
+                Bits(p, 47, 1, 4); Bits(p, 51, 3, 5); Bits(p, 56, 11, 8); Bits(p, 64, 0xABC, 12);
+                Bits(p, 76, 5, 5); Bits(p, 81, 19, 8); Bits(p, 89, 0x5A5A5, 20);
+                end = 109;
+            }
+            else
+            {
+                Bits(p, 47, 7, 5); Bits(p, 52, k == 3 ? 1 : 0, 4);
+                for (int b = 0; b < 222; b++) Bits(p, 56 + b, SegBit((k - 1) * 222 + b) ? 1 : 0, 1);
+            }
+            for (int b = end; b < 38 * 8; b++) Bits(p, b, 1, 1);
+            return p;
+        }
+
+        static bool SegBit(int k) => (k * 7 + k / 3) % 5 < 2;
+
+        // Writes n bits MSB-first at log bit `bit` (counted from packet byte 12).
+        static void Bits(byte[] p, int bit, long v, int n)
+        {
+            for (int k = 0; k < n; k++)
+                if ((v >> (n - 1 - k) & 1) != 0) p[12 + (bit + k) / 8] |= (byte)(0x80 >> ((bit + k) % 8));
+        }
+
+        static long Get(byte[] b, int bit, int n)
+        {
+            long v = 0;
+            for (int k = 0; k < n; k++) v = (v << 1) | (uint)((b[(bit + k) / 8] >> (7 - (bit + k) % 8)) & 1);
+            return v;
+        }
+
+        string Write(int version, int n)
+        {
+            if (version == 3)
+            {
+                var w = new IpfWriter();
+                string ipf = Path.Combine(dir, "a.ipf");
+                w.Open(ipf);
+                w.SetImsi(Imsi);
+                for (int i = 0; i < n; i++) Assert.Equal(1, w.Write(Pkt(i), 0, Pkt(i).Length));
+                w.Close();
+                return ipf;
+            }
+            string dlf = Path.Combine(dir, "b.dlf"), ipx = Path.Combine(dir, "b.ipx");
+            var x = new IpxWriterV5(dlf) { Signature = true };
+            x.Open(ipx);
+            x.SetImsi(Imsi);
+            using (var fs = File.Create(dlf))
+            {
+                for (int i = 0; i < n; i++)
+                {
+                    Assert.Equal(1, x.Write(Pkt(i), 0, Pkt(i).Length, (uint)fs.Position));
+                    fs.Write(Pkt(i), 0, Pkt(i).Length);
+                }
+            }
+            x.Close();
+            return ipx;
+        }
+
+        static byte[] Read(IReader r, int index)
+        {
+            var buf = new byte[100];
+            return buf.Take(r.Read(index, ref buf, 0)).ToArray();
+        }
+
+        [Theory]
+        [InlineData(3)]
+        [InlineData(5)]
+        public void RandomAccessThroughManager(int version)
+        {
+            const int n = 600;
+            string file = Write(version, n);
+            IReader r = IpfReaderManager.CreateReader(file, "");
+            Assert.True(r.Open(file));
+            Assert.Equal(version, r.GetVersion());
+            Assert.Equal(n, r.Count());
+            var h = new PacketHeader();
+            for (int i = 0; i < n; i++)
+            {
+                Assert.Equal(Pkt(i), Read(r, i));
+                Assert.True(r.PeekPacketHeader(ref h, i));
+                Assert.Equal(new object[] { (short)Pkt(i).Length, Id(i), Ts(i) + Tz }, new object[] { h.Length, h.MessageId, h.TimeStamp });
+            }
+            Assert.Equal(300, r.GotoTimestamp(Ts(300) + Tz));
+            Assert.Equal(Ts(0) + Tz, r.BeginTimestamp());
+            Assert.Equal(Ts(n - 1) + Tz, r.EndTimestamp());
+            Assert.Equal(PacketHeader.MSTimestampToDateTime(Ts(n - 1) + Tz), r.EndTime);
+            Assert.InRange(r.GetRecordTime(), DateTime.Now.AddMinutes(-5), DateTime.Now);
+            var codes = Enumerable.Range(0, n).GroupBy(Id).ToDictionary(g => g.Key, g => g.Count());
+            Assert.Equal(codes.OrderBy(c => c.Key), r.LogCodes.OrderBy(c => c.Key));
+            Assert.Equal(File.ReadAllBytes(file).Skip(80).Take(20), r.GetId());
+            Assert.Equal(Imsi, r.GetImsi());
+            Assert.Equal(new[] { Lat, Lon, Lat + 50, Lon }, new[] { r.BeginLatitude, r.BeginLongitude, r.EndLatitude, r.EndLongitude });
+            Assert.Equal(GisDistance.GetDistanceMeter(Lat, Lon, Lat + 50, Lon), r.GetGpsDistance());
+            Assert.True(r.GetGpsDistance() > 0);
+            r.Close();
+        }
+
+        [Fact]
+        public void BadFilesRaiseIpfFileException()
+        {
+            string bad = Path.Combine(dir, "bad.ipf");
+            File.WriteAllBytes(bad, new byte[] { 0, 0, 1, 0, 0, 9, 0, 0 });
+            Assert.Throws<IpfFileException>(() => IpfReaderManager.CreateReader(bad, ""));
+            Assert.Throws<IpfFileException>(() => IpfReaderManager.CreateReader(Path.Combine(dir, "a.txt"), ""));
+            File.WriteAllBytes(bad, new byte[100]);
+            ISequenceStepReader s = IpfReaderManager.CreateSequenceStepReader(bad);
+            Assert.Throws<IpfFileException>(() => s.Open(bad));
+            s.Close();
+        }
+
+        [Theory]
+        [InlineData(3)]
+        [InlineData(5)]
+        public void FilterByMessageId(int version)
+        {
+            string file = Write(version, Big);
+            IReader r = IpfReaderManager.CreateReader(file, "");
+            r.Open(file);
+            var condition = new IpfFilterCondition();
+            condition.AddMessageId(0xB821);
+            int count = (Big + 6) / 7;
+            Assert.Equal(count, r.SetFilter(condition));
+            Assert.Equal(count, r.Count());
+            Assert.True(r.IsFiltered);
+            foreach (int j in new[] { 0, 1, 36, 9325, 9326, count - 1 })
+            {
+                Assert.Equal(Pkt(7 * j), Read(r, j));
+                if (version == 5) Assert.Equal(7 * j, r.GetIndexOfFilterPacket());
+            }
+            r.SetFilterOff();
+            Assert.Equal(Big, r.Count());
+            Assert.Equal(Pkt(65300), Read(r, 65300));
+            r.Close();
+        }
+
+        [Fact]
+        public void ReadWhileSharedWriterWrites()
+        {
+            string ipf = Path.Combine(dir, "live.ipf");
+            var w = new IpfWriter();
+            w.Open(ipf, true);
+            for (int i = 0; i < 300; i++) w.Write(Pkt(i), 0, Pkt(i).Length);
+            IReader r = IpfReaderManager.CreateReader(ipf, "");
+            Assert.True(r.Open(ipf));
+            Assert.True(IpfReaderManager.IsWriting(ipf));
+            Assert.Equal(300, r.Count());
+            Assert.Equal(Pkt(0), Read(r, 0));
+            Assert.Equal(Pkt(299), Read(r, 299));
+            // Segment 1 is not yet named in the header on disk, so the reader walks from the first packet.
+            for (int i = 300; i < 65290; i++) w.Write(Pkt(i), 0, Pkt(i).Length);
+            Assert.Equal(65290, r.Count());
+            Assert.Equal(Pkt(1000), Read(r, 1000));
+            Assert.Equal(Pkt(65285), Read(r, 65285));
+            w.Close();
+            Assert.False(IpfReaderManager.IsWriting(ipf));
+            r.Close();
+        }
+
+        [Fact]
+        public void ForwardReadingOfV3()
+        {
+            const int n = 600;
+            string file = Write(3, n);
+            ISequenceStepReader s = IpfReaderManager.CreateSequenceStepReader(file);
+            s.Open(file);
+            Assert.True(s.IsOpened());
+            Assert.True(s.IsFirstPacket());
+            var h = new PacketHeader();
+            var buf = new byte[100];
+            int k = 0;
+            while (s.HasNext())
+            {
+                Assert.True(s.PeekPacketHeader(ref h));
+                if (h.MessageId > 3)
+                {
+                    Assert.Equal(Ts(k) + Tz, h.TimeStamp);
+                    Assert.Equal(Pkt(k++), buf.Take(s.Read(ref buf, 0)));
+                }
+                Assert.True(s.Next() > 0);
+            }
+            Assert.Equal(n, k);
+            Assert.Equal(300, s.GotoTimestamp(Ts(300) + Tz));
+            Assert.True(s.PeekPacketHeader(ref h));
+            Assert.Equal(Ts(300) + Tz, h.TimeStamp);
+            Assert.Equal(PacketHeader.MSTimestampToDateTime(Ts(n - 1) + Tz), s.EndTime);
+            Assert.InRange(s.GetRecordTime(), DateTime.Now.AddMinutes(-5), DateTime.Now);
+            s.Reset();
+            Assert.True(s.IsFirstPacket());
+            s.Next();
+            Assert.True(s.PeekPacketHeader(ref h));
+            Assert.Equal(Ts(0) + Tz, h.TimeStamp);
+            s.Close();
+        }
+
+        [Fact]
+        public void FilterableReaderWithCallback()
+        {
+            string file = Write(3, 600);
+            IReader inner = IpfReaderManager.CreateReader(file, "");
+            inner.Open(file);
+            var condition = new IpfFilterCondition { Callback = c => c.Header.MessageId == 0xB821 };
+            var f = new FilterableReader(inner, new SenseContextFilterCondition(condition, inner));
+            Assert.Equal(86, f.Count());
+            Assert.Equal(Pkt(7 * 40), Read(f, 40));
+            f.CreateSortMap();
+            Assert.Equal(5, f.GotoTimestamp(Ts(36) + Tz));
+            f.Dispose();
+        }
+
+        [Fact]
+        public void SibsOfCompleteAndSegmentedPackets()
+        {
+            var sibs = new List<SibMessage>();
+            foreach (string file in new[] { Write(3, 20), Write(5, 20) })
+            {
+                IReader r = IpfReaderManager.CreateReader(file, "");
+                r.Open(file);
+                var data = new byte[1024];
+                Assert.Equal(Pkt(10).Length, r.Read(10, ref data, 7));
+                Assert.True(r.IsOtaSibMessage(data, 7, (short)Pkt(10).Length));
+                data = new byte[1024];
+                Assert.Equal(2, r.ReadSib(10, data, ref sibs, out ushort id));
+                Assert.Equal(0x412F, id);
+                CheckList(sibs, data);
+                data = new byte[1024];
+                Assert.Equal(1, r.ReadSib(11, data, ref sibs, out id));
+                CheckJoined(sibs[0]);
+                r.Close();
+            }
+
+            var fetcher = new SibFetcher();
+            int[] results = Enumerable.Range(10, 4).Select(i => fetcher.Extract(Pkt(i), 0, Pkt(i).Length, 0x412F, ref sibs)).ToArray();
+            Assert.Equal(new[] { 2, 0, 0, 1 }, results);
+            CheckJoined(sibs[0]);
+            fetcher.Extract(Pkt(10), 0, Pkt(10).Length, 0x412F, ref sibs);
+            CheckList(sibs, sibs[0].buffer);
+        }
+
+        static void CheckList(List<SibMessage> sibs, byte[] data)
+        {
+            Assert.Equal(new[] { 3, 0, 12, 5, 16, 20 }, sibs.SelectMany(m => new[] { m.Type, m.Offset, m.Length }));
+            Assert.Equal(new byte[] { 0xAB, 0xC0, 0x5A, 0x5A, 0x50 }, data.Take(5));
+        }
+
+        static void CheckJoined(SibMessage m)
+        {
+            Assert.Equal(new[] { 7, 666 }, new[] { m.Type, m.Length });
+            for (int k = 0; k < 666; k++) Assert.True(SegBit(k) == (Get(m.buffer, m.Offset + k, 1) == 1), "bit " + k);
+            Assert.Equal(0, Get(m.buffer, m.Offset + 666, 6));
+        }
+
+        [Fact]
+        public void VerifySignatureOfV5()
+        {
+            string ipx = Write(5, 20);
+            var r = new IpxReaderV5();
+            r.Open(ipx);
+            Assert.True(r.VerifySignuare());
+            r.Close();
+            var bytes = File.ReadAllBytes(ipx);
+            bytes[55252 + 12 * 5 + 2] ^= 1;
+            File.WriteAllBytes(ipx, bytes);
+            r = new IpxReaderV5();
+            r.Open(ipx);
+            Assert.False(r.VerifySignuare());
+            r.Close();
+        }
+    }
+}
