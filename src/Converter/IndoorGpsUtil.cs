@@ -64,7 +64,7 @@ namespace DorveTia.IO.Converter
         /// <param name="dlfFileName"></param>
         /// <param name="ipxFileName"></param>
         /// <returns></returns>
-        bool ConvertDlfToIpx(string dlfFileName, string ipxFileName)
+        internal bool ConvertDlfToIpx(string dlfFileName, string ipxFileName, byte[] fileId = null)
         {
             // Allocate buffer
             byte[] buffer = new byte[10520];
@@ -82,7 +82,7 @@ namespace DorveTia.IO.Converter
             DlfBufferReader dlfReader = new DlfBufferReader();
             dlfReader.Open(dlfFileName, isBufferOutOfDate);
 
-            IpfWriterV4 ipxWriter = new IpfWriterV4(dlfFileName, null);
+            IpfWriterV4 ipxWriter = new IpfWriterV4(dlfFileName, fileId);
             ipxWriter.Open(ipxFileName, null);
 
             try

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using DorveTia.IO.Dlf;
-using DorveTia.IO.Ipf.v4;
 using DorveTia.IO.Packet;
 
 namespace DorveTia.IO.Converter.GPS
@@ -94,7 +93,7 @@ namespace DorveTia.IO.Converter.GPS
         }
 
         /// <summary>
-        /// 把dlf文件重新索引到同名的ipx文件
+        /// 把dlf文件重新索引到同名的ipx文件，同 IndoorGpsUtil 的 dlf 转 ipx
         /// </summary>
         public bool UpdateIpx(string dlfFileName)
         {
@@ -102,39 +101,7 @@ namespace DorveTia.IO.Converter.GPS
             {
                 return false;
             }
-
-            byte[] buffer = new byte[10520];
-            DlfBufferReader dlfReader = new DlfBufferReader();
-            dlfReader.Open(dlfFileName, false);
-            IpfWriterV4 ipxWriter = new IpfWriterV4(dlfFileName, fileId);
-            ipxWriter.Open(IndoorGpsUtil.ChangeFileNameExt(dlfFileName, "ipx"), null);
-            try
-            {
-                while (true)
-                {
-                    int len = dlfReader.Next(ref buffer, 0);
-                    if (len == -4 || len == int.MaxValue)
-                    {
-                        continue;
-                    }
-                    if (len <= 0)
-                    {
-                        break;
-                    }
-
-                    int ret = ipxWriter.Write(buffer, 0, len, (uint)(dlfReader.GetPosition() - len), null, 0, 0);
-                    if (ret <= 0 && ret != -4)
-                    {
-                        return false;
-                    }
-                }
-            }
-            finally
-            {
-                dlfReader.Close();
-                ipxWriter.Close();
-            }
-            return true;
+            return new IndoorGpsUtil().ConvertDlfToIpx(dlfFileName, IndoorGpsUtil.ChangeFileNameExt(dlfFileName, "ipx"), fileId);
         }
     }
 }
