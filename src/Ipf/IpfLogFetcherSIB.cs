@@ -12,7 +12,6 @@ namespace DorveTia.IO.Ipf
     public class IpfLogFetcherSIB
     {
         private const int D0E3_Version_BitNum = 8;
-        private int offset;
         private readonly byte[] tempBuffer = new byte[2];
         private byte[] blockCache = new byte[IpfLogFetcher.SibCacheSize];
         private readonly byte[] sibBytes = new byte[IpfLogFetcher.SibCacheSize];
@@ -110,13 +109,11 @@ namespace DorveTia.IO.Ipf
             {
                 bitOffset = 47 + versionBitNum;
                 int sibType = IpfLogFetcher.GetLogBitValue(blockCache, bitOffset, 5);
-                // A single complete SIB is taken as a fixed 226 bits at offset 0, and the bits are
-                // not copied into data.
+                // A single complete SIB is taken as a fixed 226 bits after its type, copied to
+                // data at offset 0.
                 const int sibLength = 226;
+                IpfLogFetcher.LogBitCopy(blockCache, bitOffset + 5, data, 0, sibLength);
                 sibMessages.Add(new SibMessage(data, 0, sibLength, sibType));
-
-                // Assigns the field offset that CombineSegment later uses as the message offset.
-                offset = 232 + versionBitNum;
             }
             else
             {
@@ -178,7 +175,6 @@ namespace DorveTia.IO.Ipf
             segIndex += 4;
             // Every first and subsequent segment carries 222 bits of payload.
             const int cacheSize = 222;
-            // Uses the local offset, which shadows the field of the same name.
             IpfLogFetcher.LogBitCopy(blockCache, segIndex, sibBytes, offset, cacheSize);
             offset += cacheSize;
 
@@ -240,9 +236,8 @@ namespace DorveTia.IO.Ipf
             if (validSegment)
             {
                 IpfLogFetcher.BitCopy(sibBytes, 0, data, 0, offset);
-                // The message offset is the field set by ExtractCompleteSib; the length is the
-                // total bits joined.
-                sibMessages.Add(new SibMessage(data, this.offset, offset, aSibType));
+                // The joined bits start at 0 in data; the length is the total bits joined.
+                sibMessages.Add(new SibMessage(data, 0, offset, aSibType));
             }
         }
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using DorveTia.IO.Debug;
 using DorveTia.IO.Ipf;
+using DorveTia.IO.Ipf.v4;
 using DorveTia.IO.Ipf.v5;
 using DorveTia.IO.Packet;
 using Xunit;
@@ -35,9 +36,10 @@ namespace DorveTia.IO.Tests
 
         static long Ts(int i) => T0 + i * 1000000L;
 
-        static ushort Id(int i) => i == 1 || i == 3 ? (ushort)0x1FF1 : i >= 10 && i < 14 ? (ushort)0x412F : i % 7 == 0 ? (ushort)0xB821 : (ushort)0xB800;
+        static ushort Id(int i) => i == 1 || i == 3 ? (ushort)0x1FF1 : i == 2 ? (ushort)0x1000 : i >= 9 && i < 14 ? (ushort)0x412F : i % 7 == 0 ? (ushort)0xB821 : (ushort)0xB800;
 
-        // Packet i: GPS fixes at 1 and 3, the SIB packets at 10-13, 0xB821 every 7th, else 0xB800.
+        // Packet i: GPS fixes at 1 and 3, the start packet with the IMSI at 2, the SIB packets at
+        // 9-13, 0xB821 every 7th, else 0xB800.
         static byte[] Pkt(int i)
         {
             byte[] p;
@@ -47,7 +49,13 @@ namespace DorveTia.IO.Tests
                 PacketSender.NewGPSPacket(Ts(i) / 1250, Lat + (i == 3 ? 50 : 0), Lon, ref p);
                 return p;
             }
-            if (Id(i) == 0x412F)
+            if (Id(i) == 0x1000)
+            {
+                p = new byte[47];
+                p[12] = 0xFE;
+                Imsi.CopyTo(p, 30);
+            }
+            else if (Id(i) == 0x412F)
             {
                 p = SibPkt(i - 10);
             }
@@ -60,19 +68,25 @@ namespace DorveTia.IO.Tests
             return p;
         }
 
-        // k = 0: complete SIB list (type 3, 12 bits 0xABC; type 5, 20 bits 0x5A5A5); 1, 2, 3: first,
-        // subsequent and last segment of a type 7 SIB, 222 bits each (SegBit); set bits follow every run.
+        // k = -1: complete SIB (type 9, 226 bits, SegBit); 0: complete SIB list (type 3, 12 bits 0xABC;
+        // type 5, 20 bits 0x5A5A5); 1, 2, 3: first, subsequent and last segment of a type 7 SIB, 222
+        // bits each (SegBit); set bits follow every run.
         static byte[] SibPkt(int k)
         {
             var p = new byte[50];
             p[12] = 0x04;
-            Bits(p, 43, new[] { 7, 1, 2, 10 }[k], 4);
+            Bits(p, 43, new[] { 9, 7, 1, 2, 10 }[k + 1], 4);
             int end = 278;
             if (k == 0)
             {
                 Bits(p, 47, 1, 4); Bits(p, 51, 3, 5); Bits(p, 56, 11, 8); Bits(p, 64, 0xABC, 12);
                 Bits(p, 76, 5, 5); Bits(p, 81, 19, 8); Bits(p, 89, 0x5A5A5, 20);
                 end = 109;
+            }
+            else if (k < 0)
+            {
+                Bits(p, 47, 9, 5);
+                for (int b = 0; b < 226; b++) Bits(p, 52 + b, SegBit(b) ? 1 : 0, 1);
             }
             else
             {
@@ -111,19 +125,20 @@ namespace DorveTia.IO.Tests
                 w.Close();
                 return ipf;
             }
-            string dlf = Path.Combine(dir, "b.dlf"), ipx = Path.Combine(dir, "b.ipx");
-            var x = new IpxWriterV5(dlf) { Signature = true };
-            x.Open(ipx);
-            x.SetImsi(Imsi);
+            // The v4 and v5 writers take the IMSI from the start packet.
+            string dlf = Path.Combine(dir, "b" + version + ".dlf"), ipx = Path.Combine(dir, version == 4 ? "b.ipf" : "b.ipx");
+            IpfWriterV4 v4 = version == 4 ? new IpfWriterV4(dlf) : null;
+            IpxWriterV5 x = v4 == null ? new IpxWriterV5(dlf) { Signature = true } : null;
+            if (v4 != null) v4.Open(ipx); else x.Open(ipx);
             using (var fs = File.Create(dlf))
             {
                 for (int i = 0; i < n; i++)
                 {
-                    Assert.Equal(1, x.Write(Pkt(i), 0, Pkt(i).Length, (uint)fs.Position));
+                    Assert.Equal(1, v4 != null ? v4.Write(Pkt(i), 0, Pkt(i).Length, (uint)fs.Position, null, 0, 0) : x.Write(Pkt(i), 0, Pkt(i).Length, (uint)fs.Position));
                     fs.Write(Pkt(i), 0, Pkt(i).Length);
                 }
             }
-            x.Close();
+            if (v4 != null) v4.Close(); else x.Close();
             return ipx;
         }
 
@@ -282,11 +297,15 @@ namespace DorveTia.IO.Tests
         public void SibsOfCompleteAndSegmentedPackets()
         {
             var sibs = new List<SibMessage>();
-            foreach (string file in new[] { Write(3, 20), Write(5, 20) })
+            foreach (string file in new[] { Write(3, 20), Write(4, 20), Write(5, 20) })
             {
                 IReader r = IpfReaderManager.CreateReader(file, "");
                 r.Open(file);
                 var data = new byte[1024];
+                Assert.Equal(1, r.ReadSib(9, data, ref sibs, out _));
+                Assert.Equal(new[] { 9, 0, 226 }, new[] { sibs[0].Type, sibs[0].Offset, sibs[0].Length });
+                for (int k = 0; k < 226; k++) Assert.True(SegBit(k) == (Get(data, k, 1) == 1), "bit " + k);
+                data = new byte[1024];
                 Assert.Equal(Pkt(10).Length, r.Read(10, ref data, 7));
                 Assert.True(r.IsOtaSibMessage(data, 7, (short)Pkt(10).Length));
                 data = new byte[1024];
@@ -300,8 +319,8 @@ namespace DorveTia.IO.Tests
             }
 
             var fetcher = new SibFetcher();
-            int[] results = Enumerable.Range(10, 4).Select(i => fetcher.Extract(Pkt(i), 0, Pkt(i).Length, 0x412F, ref sibs)).ToArray();
-            Assert.Equal(new[] { 2, 0, 0, 1 }, results);
+            int[] results = Enumerable.Range(9, 5).Select(i => fetcher.Extract(Pkt(i), 0, Pkt(i).Length, 0x412F, ref sibs)).ToArray();
+            Assert.Equal(new[] { 1, 2, 0, 0, 1 }, results);
             CheckJoined(sibs[0]);
             fetcher.Extract(Pkt(10), 0, Pkt(10).Length, 0x412F, ref sibs);
             CheckList(sibs, sibs[0].buffer);

@@ -418,7 +418,9 @@ namespace DorveTia.IO.Ipf.v4
                     ipfLogFetcherSIB = new IpfLogFetcherSIB();
                 }
                 ipfLogFetcherSIB.SetMessageId(messageId);
-                return ipfLogFetcherSIB.ReadSib(new MemoryStream(scratch, 0, length), length, data, ref sibMessages);
+                // The data file itself, at the packet, so that later segments can be joined.
+                source.Seek(pos, SeekOrigin.Begin);
+                return ipfLogFetcherSIB.ReadSib(source, length, data, ref sibMessages);
             }
         }
 

@@ -555,6 +555,7 @@ namespace DorveTia.IO.Ipf.v5
                 else
                     imsiCheckResult = true;
             }
+            SetImsi(imsiCheckResult ? imsiFromName : ImsiBuffer);
             fileHeader.FillMessageId();
             fileHeader.FillSegmentIndexOffsets();
             StructConverter.StructToBytes(fileHeader.FixedPart, ref buffer);
