@@ -273,7 +273,7 @@ namespace DorveTia.IO.Converter {
                                     dlfReader.GotoPosition(lastSuccessfulPacketPos);
                                     readLength = dlfReader.Next(ref buffer, 0);
                                     while (dlfReader.GetPosition() < curPos) {
-                                        if (PacketHeader.IsNeedTimeAdjustMessageId(this.packetHeader.MessageId)) {
+                                        if (PacketHeader.IsNeedTimeAdjustMessageId(BitConverter.ToUInt16(buffer, 2))) {
                                             SetPacketTimestamp(buffer, lastTimeStamp);
                                         }
 
@@ -327,7 +327,7 @@ namespace DorveTia.IO.Converter {
                         }
                     }
                     //event notify progress bar
-                    ShowProgress(count, sw.ElapsedMilliseconds, false);
+                    ShowProgress(count, sw.ElapsedMilliseconds, true);
                 }
                 catch (Exception e) {
                     // Error text goes back to the caller; finally still closes the reader and
@@ -487,7 +487,7 @@ namespace DorveTia.IO.Converter {
                                     dlfReader.GotoPosition(lastSuccessfulPacketPos);
                                     readLength = dlfReader.Next(ref buffer, 0);
                                     while (dlfReader.GetPosition() < curPos) {
-                                        if (PacketHeader.IsNeedTimeAdjustMessageId(this.packetHeader.MessageId)) {
+                                        if (PacketHeader.IsNeedTimeAdjustMessageId(BitConverter.ToUInt16(buffer, 2))) {
                                             SetPacketTimestamp(buffer, lastTimeStamp);
                                         }
                                         int ret = ipfWriter.Write(buffer, 0, readLength, (uint)(dlfReader.GetPosition() - readLength), null, 0, 0);
@@ -557,7 +557,7 @@ namespace DorveTia.IO.Converter {
                         }
                     }
                     //event notify progress bar
-                    ShowProgress(count, sw.ElapsedMilliseconds, false);
+                    ShowProgress(count, sw.ElapsedMilliseconds, true);
                     // Console timing output only; it does not reach the progress events.
                     Console.WriteLine("  time" + sw.ElapsedMilliseconds);
                 }

@@ -15,11 +15,11 @@ namespace DorveTia.IO.Converter
         /// <returns>提供ipf文件名称</returns>
         public static string NamingIpf(string fileNameWithoutSuffix, FileConvertType fileConvertType)
         {
-            // For Dlf2Ipf the extension is fixed to ".ipf"; other types reuse the input's own
+            // Dlf2Ipf names an ".ipf" and Ipf2Dlf a ".dlf"; other types reuse the input's own
             // extension, if any.
             string ext = fileConvertType == FileConvertType.Dlf2Ipf
                 ? ".ipf"
-                : Path.GetExtension(fileNameWithoutSuffix);
+                : fileConvertType == FileConvertType.Ipf2Dlf ? ".dlf" : Path.GetExtension(fileNameWithoutSuffix);
             string fileName = fileNameWithoutSuffix + ext;
             int i = 1;
             // The first free name wins: "log.ipf", then "log(0001).ipf", "log(0002).ipf" and so

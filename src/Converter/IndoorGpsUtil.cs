@@ -29,7 +29,7 @@ namespace DorveTia.IO.Converter
         public void ConvertIpfToIpx(string ipfFileName)
         {
             // Ipf 2 Dlf
-            string dlfFileName = Path.ChangeExtension(ipfFileName, null);
+            string dlfFileName = ChangeFileNameExt(ipfFileName, "dlf");
             IpfToDlfFileConverter converter = new IpfToDlfFileConverter();
             converter.ConvertFile(ipfFileName, null);
 

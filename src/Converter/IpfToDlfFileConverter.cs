@@ -71,8 +71,7 @@ namespace DorveTia.IO.Converter {
             //3 执行文件转换工作
             ISequenceStepReader ipfLoader = null;
             try {
-                // Ipf2Dlf keeps the input's extension; after the ".ipf" is stripped, dir usually
-                // has none, so the name may end without one.
+                // The DLF is named dir + ".dlf", or dir + "(0001).dlf" and on when that exists.
                 string dlfFileName = FileConverterUtil.NamingIpf(dir, FileConvertType.Ipf2Dlf);
                 dlfWriter = new DlfWriter();
                 FileInfo di = new FileInfo(fileName);

@@ -80,7 +80,7 @@ namespace DorveTia.IO.Tests
             string ipx = Path.Combine(dir, "log.ipx");
             Assert.Equal(ipx, conv.GetLastIpfFileName());
             Assert.Equal(ipx, completed);
-            Assert.Equal(1, progress);
+            Assert.Equal(2, progress);
             Assert.Equal(packets, ReadAll(ipx));
             Assert.Null(conv.ConvertFile(Path.Combine(dir, "other.txt"), null));
             Assert.False(File.Exists(Path.Combine(dir, "other.ipx")));
@@ -92,27 +92,35 @@ namespace DorveTia.IO.Tests
             string dlf = Dlf("log.dlf", new[] { Packet(Gsm, T0), Packet(Lte, T0), Gps(T0), Packet(Gsm, T0 + Sec) });
             var conv = new DlfToIpfFileConverter();
             conv.SetFilterLogmask("B0E2");
+            int progress = 0;
+            conv.OnAfterConvertPacket += (s, e) => progress++;
 
             Assert.Null(conv.ConvertFile(dlf, null));
 
             var ids = ReadAll(conv.GetLastIpfFileName()).Select(p => BitConverter.ToUInt16(p, 2));
             Assert.Equal(new[] { Lte, GpsId }, ids);
+            Assert.Equal(1, progress);
         }
 
         [Fact]
         public void DlfToIpf_TimeJumpSplitsFileAndShortRunTakesLastGoodTime()
         {
-            var head = new[] { Packet(Gsm, T0), Packet(Gsm, T0 + Sec), Packet(Lte, T0 + 7200 * Sec), Packet(Lte, T0 + 7201 * Sec), Packet(Gsm, T0 + 2 * Sec) };
+            // 0x1234 takes no time adjustment, so it keeps its own time in the replayed run.
+            var head = new[] { Packet(Gsm, T0), Packet(Gsm, T0 + Sec), Packet(Lte, T0 + 7200 * Sec), Packet(0x1234, T0 + Sec / 2), Packet(Lte, T0 + 7201 * Sec), Packet(Gsm, T0 + 2 * Sec) };
             var jumped = Enumerable.Range(0, 12).Select(i => Packet(Gsm, T0 + (10800 + i) * Sec)).ToList();
             string dlf = Dlf("log.dlf", head.Concat(jumped));
             string outDir = Directory.CreateDirectory(Path.Combine(dir, "out")).FullName;
+            var conv = new DlfToIpfFileConverter { SavePath = outDir };
+            int progress = 0;
+            conv.OnAfterConvertPacket += (s, e) => progress++;
 
-            Assert.Null(new DlfToIpfFileConverter { SavePath = outDir }.ConvertToIpf(dlf));
+            Assert.Null(conv.ConvertToIpf(dlf));
 
             var first = ReadAll(Path.Combine(outDir, "log.ipf"));
-            Assert.Equal(new[] { T0, T0 + Sec, T0 + Sec, T0 + Sec, T0 + 2 * Sec }, first.Select(Time));
-            Assert.Equal(new[] { Gsm, Gsm, Lte, Lte, Gsm }, first.Select(p => BitConverter.ToUInt16(p, 2)));
+            Assert.Equal(new[] { T0, T0 + Sec, T0 + Sec, T0 + Sec / 2, T0 + Sec, T0 + 2 * Sec }, first.Select(Time));
+            Assert.Equal(new ushort[] { Gsm, Gsm, Lte, 0x1234, Lte, Gsm }, first.Select(p => BitConverter.ToUInt16(p, 2)));
             Assert.Equal(jumped, ReadAll(Path.Combine(outDir, "log(0001).ipf")));
+            Assert.Equal(1, progress);
         }
 
         [Fact]
@@ -142,7 +150,7 @@ namespace DorveTia.IO.Tests
 
             Assert.Equal("", conv.ConvertFile(Path.Combine(dir, "log.ipf"), null));
 
-            Assert.Equal(File.ReadAllBytes(dlf), File.ReadAllBytes(Path.Combine(outDir, "log")));
+            Assert.Equal(File.ReadAllBytes(dlf), File.ReadAllBytes(Path.Combine(outDir, "log.dlf")));
             Assert.Equal("文件格式与期望的格式不一致", conv.ConvertFile(dlf, null));
         }
 

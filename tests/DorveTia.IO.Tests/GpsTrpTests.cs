@@ -233,7 +233,7 @@ namespace DorveTia.IO.Tests
 
             new IndoorGpsUtil().ConvertIpfToIpx(ipf);
 
-            Assert.Equal(packets.SelectMany(p => p), File.ReadAllBytes(Path.Combine(_dir, "indoor")));
+            Assert.Equal(packets.SelectMany(p => p), File.ReadAllBytes(Path.Combine(_dir, "indoor.dlf")));
             Assert.Equal(packets, ReadIndex(Path.Combine(_dir, "indoor.ipx")));
         }
 
