@@ -303,8 +303,8 @@ namespace DorveTia.IO.Tests
                 r.Open(file);
                 var data = new byte[1024];
                 Assert.Equal(1, r.ReadSib(9, data, ref sibs, out _));
-                Assert.Equal(new[] { 9, 0, 226 }, new[] { sibs[0].Type, sibs[0].Offset, sibs[0].Length });
-                for (int k = 0; k < 226; k++) Assert.True(SegBit(k) == (Get(data, k, 1) == 1), "bit " + k);
+                Assert.Equal(0, sibs[0].Offset);
+                CheckSegBits(sibs[0], 9, 226);
                 data = new byte[1024];
                 Assert.Equal(Pkt(10).Length, r.Read(10, ref data, 7));
                 Assert.True(r.IsOtaSibMessage(data, 7, (short)Pkt(10).Length));
@@ -314,14 +314,14 @@ namespace DorveTia.IO.Tests
                 CheckList(sibs, data);
                 data = new byte[1024];
                 Assert.Equal(1, r.ReadSib(11, data, ref sibs, out id));
-                CheckJoined(sibs[0]);
+                CheckSegBits(sibs[0], 7, 666);
                 r.Close();
             }
 
             var fetcher = new SibFetcher();
             int[] results = Enumerable.Range(9, 5).Select(i => fetcher.Extract(Pkt(i), 0, Pkt(i).Length, 0x412F, ref sibs)).ToArray();
             Assert.Equal(new[] { 1, 2, 0, 0, 1 }, results);
-            CheckJoined(sibs[0]);
+            CheckSegBits(sibs[0], 7, 666);
             fetcher.Extract(Pkt(10), 0, Pkt(10).Length, 0x412F, ref sibs);
             CheckList(sibs, sibs[0].buffer);
         }
@@ -332,11 +332,12 @@ namespace DorveTia.IO.Tests
             Assert.Equal(new byte[] { 0xAB, 0xC0, 0x5A, 0x5A, 0x50 }, data.Take(5));
         }
 
-        static void CheckJoined(SibMessage m)
+        // The SIB holds the first length bits of SegBit, followed by zero bits.
+        static void CheckSegBits(SibMessage m, int type, int length)
         {
-            Assert.Equal(new[] { 7, 666 }, new[] { m.Type, m.Length });
-            for (int k = 0; k < 666; k++) Assert.True(SegBit(k) == (Get(m.buffer, m.Offset + k, 1) == 1), "bit " + k);
-            Assert.Equal(0, Get(m.buffer, m.Offset + 666, 6));
+            Assert.Equal(new[] { type, length }, new[] { m.Type, m.Length });
+            for (int k = 0; k < length; k++) Assert.True(SegBit(k) == (Get(m.buffer, m.Offset + k, 1) == 1), "bit " + k);
+            Assert.Equal(0, Get(m.buffer, m.Offset + length, 6));
         }
 
         [Fact]
