@@ -26,7 +26,7 @@ namespace DorveTia.IO.Debug
         {
             textBoxNow.Text = PacketHeader.DateTimeToCount(DateTime.Now).ToString();
             buttonAutoOff.Enabled = false;
-            buttonAutoOn.Enabled = true;
+            buttonAutoOn.Enabled = false;
         }
 
 
@@ -49,13 +49,20 @@ namespace DorveTia.IO.Debug
             btnCreate.Enabled = false;
             btnClose.Enabled = true;
             btnAdd.Enabled = true;
+            buttonAutoOn.Enabled = true;
             begintime = long.Parse(textBoxBeginTime.Text);
         }
 
         private void btnClose_Click(object sender, EventArgs e)
         {
-            ipfWriter.Signature = true;
+            timer1.Enabled = false;
+            buttonAutoOff.Enabled = false;
+            buttonAutoOn.Enabled = false;
+            ipfWriter.Signature = checkBoxSign.Checked;
             ipfWriter.Close();
+            btnCreate.Enabled = true;
+            btnClose.Enabled = false;
+            btnAdd.Enabled = false;
         }
 
         private void btnAdd_Click(object sender, EventArgs e)

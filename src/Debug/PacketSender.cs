@@ -40,7 +40,7 @@ namespace DorveTia.IO.Debug
 
             double flongitude = Longitude;
             double flo1 = flongitude / 100000;
-            string strblon = flo1.ToString("000.00000");
+            string strblon = flo1.ToString("000.00000", System.Globalization.CultureInfo.InvariantCulture);
             if (Longitude >= 0)
                 strblon = "+" + strblon;
             char[] clon = strblon.Replace(".", string.Empty).ToCharArray();
@@ -49,8 +49,8 @@ namespace DorveTia.IO.Debug
 
             double flatitude = Latitude;
             double flo = flatitude / 100000;
-            string strblat = flo.ToString("00.00000");
-            if (Latitude > 0)
+            string strblat = flo.ToString("00.00000", System.Globalization.CultureInfo.InvariantCulture);
+            if (Latitude >= 0)
                 strblat = "+" + strblat;
             char[] clat = strblat.Replace(".", string.Empty).ToCharArray();
             foreach (char chr in clat)

@@ -369,7 +369,7 @@ namespace DorveTia.IO.Packet
             int ms = (int)(dtime * 1000);
             ms = ms % 1000;
 
-            return String.Format("{0}:{1}:{2}.{3}", h, min, se, ms);
+            return String.Format("{0}:{1}:{2}.{3:D3}", h, min, se, ms);
         }
 
         private static string GetGpsTime(string p)
@@ -843,7 +843,7 @@ namespace DorveTia.IO.Packet
                 UInt32 uTmp = (UInt32)(iValue >> (bitRemLen - 16));
                 enBytes[iPos + 2] |= (Byte)(0xFF & (uTmp >> 8));
                 enBytes[iPos + 1] = (Byte)(0xFF & uTmp);
-                enBytes[iPos] |= (Byte)(0xFF & (uTmp << (24 - bitRemLen)));
+                enBytes[iPos] |= (Byte)(0xFF & (iValue << (24 - bitRemLen)));
             }
         }
     }

@@ -707,14 +707,15 @@ namespace DorveTia.IO.Packet
         public static void SetPacketTimestampToBytes(byte[] buffer, int offset, long ts)
         {
             // Inverse of BytesToTimeStampEx: the quotient goes to bytes 6-11 and the remainder in
-            // microseconds becomes the fine part in bytes 4-5. Example: ts = 1251666 gives coarse
-            // 1001 and remainder 416, and 416 / 0.0254313 ≈ 16357.
+            // microseconds becomes the fine part in bytes 4-5, rounded up so that BytesToTimeStampEx
+            // reads ts back. Example: ts = 1251666 gives coarse 1001 and remainder 416, and
+            // 416 / 0.0254313 ≈ 16357.8, stored as 16358.
             long timestamp = ts / 1250;
             double deltatimestampdouble = (double)(ts - timestamp * 1250);
             deltatimestampdouble /= 0.025431314483284950;
             // Remainder is 0-1249, so the fine value is at most about 49113 and always fits in 2
             // bytes.
-            int deltatimestampint = (int)deltatimestampdouble;
+            int deltatimestampint = (int)Math.Ceiling(deltatimestampdouble);
             for (int i = 0; i < 6; i++)
             {
                 buffer[i + offset + 6] = (byte)(timestamp & (0xff));

@@ -385,8 +385,8 @@ namespace DorveTia.IO.Packet
             }
             else if (logCode >= MinEventLogCode && logCode <= MaxEventLogCode)//CU的Event帧
             {
-                // Sized by UTF-8 byte count. The callee cuts the text to 20 bytes, so any extra
-                // bytes stay zero.
+                // Sized by UTF-8 byte count. The callee cuts the text to at most 20 bytes, so any
+                // extra bytes stay zero.
                 msg = new byte[14 + Encoding.UTF8.GetByteCount(extendedMsg)];
                 int length = GetCuEventFrame(logCode, timestamp, ref msg, extendedMsg);
                 return length > 0 ? msg : null;
@@ -461,10 +461,13 @@ namespace DorveTia.IO.Packet
         private static int GetCuEventFrame(UInt16 eventCode, Int64 timestamp, ref byte[] msg, string extendedMsg = "")
         {
             // The 20-byte cut is applied before the buffer check, so overlong text is accepted and
-            // shortened rather than rejected.
+            // shortened rather than rejected. The cut falls before a character, never inside one.
             byte[] eventInfo = Encoding.UTF8.GetBytes(extendedMsg);
-            if (eventInfo.Length > MaxEventInfoSize)
-                Array.Resize(ref eventInfo, MaxEventInfoSize);//事件消息的消息体不能超过20字节
+            int infoLength = MaxEventInfoSize;
+            while (infoLength < eventInfo.Length && (eventInfo[infoLength] & 0xC0) == 0x80)
+                infoLength--;
+            if (eventInfo.Length > infoLength)
+                Array.Resize(ref eventInfo, infoLength);//事件消息的消息体不能超过20字节
 
             if (msg == null)
             {

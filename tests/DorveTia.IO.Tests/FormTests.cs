@@ -24,6 +24,8 @@ namespace DorveTia.IO.Tests
                 T Find<T>(string name) where T : Control => (T)form.Controls.Find(name, true).Single();
                 long now = PacketHeader.DateTimeToCount(DateTime.Now);
                 Assert.InRange(long.Parse(Find<TextBox>("textBoxNow").Text), now - 60000000, now);
+                // No file yet, so the timer has no writer to feed.
+                Assert.False(Find<Button>("buttonAutoOn").Enabled);
                 Find<TextBox>("textBoxDestFileName").Text = file;
                 Find<TextBox>("textBoxPacketNum").Text = "3";
                 Find<TextBox>("textBoxTimer").Text = "20";

@@ -29,9 +29,10 @@ namespace DorveTia.IO.Tests
             PacketHeader.FillData(buffer, 2, 16, 0xB0C0, header.TimeStamp);
             Assert.Equal(B0C0Packet.Take(12), buffer.Skip(2));
 
-            // Fine part: 625 µs is 24576 steps of 1250/49152 µs; 0x8000 steps read as 833 µs.
+            // Fine part: 625 µs is written rounded up as 24577 steps of 0.0254313 µs, so it reads
+            // back as 625; 0x8000 steps read as 833 µs.
             PacketHeader.SetPacketTimestampToBytes(buffer, 2, header.TimeStamp + 625);
-            Assert.Equal(new byte[] { 0x00, 0x60 }, buffer.Skip(6).Take(2));
+            Assert.Equal(new byte[] { 0x01, 0x60 }, buffer.Skip(6).Take(2));
             Assert.Equal(B0C0Packet.Skip(6).Take(6), buffer.Skip(8));
             buffer[7] = 0x80;
             Assert.Equal(header.TimeStamp + 833, PacketHeader.HeaderBytesToTimestamp(buffer, 2));
@@ -137,6 +138,11 @@ namespace DorveTia.IO.Tests
             Assert.Equal(new byte[] { 20, 0, 0x60, 0x03 }, evt.Take(4));
             Assert.Equal(0x0360, BitConverter.ToUInt16(evt, 12));
             Assert.Equal("掉话", Encoding.UTF8.GetString(evt, 14, 6));
+            // Over 20 bytes the text is cut before the seventh character, not inside it.
+            evt = UniversalCustomPacket.GetCuLableOrEventFrame(0x0360, ts, "网络连接已经断开");
+            Assert.Equal(32, evt[0]);
+            Assert.Equal("网络连接已经", Encoding.UTF8.GetString(evt, 14, 18));
+            Assert.Equal(0, evt[32]);
 
             var buffer = new byte[64];
             Assert.Throws<ArgumentOutOfRangeException>(() => UniversalCustomPacket.GetCuLableOrEventFrame(0x0344, ts, ref buffer));
@@ -155,7 +161,8 @@ namespace DorveTia.IO.Tests
                 MsgLen = new OTAEncodeField { BitPos = 16, BitLen = 16 },
                 MsgId = new OTAEncodeField { BitPos = 32, BitLen = 32 },
                 Channel = new OTAEncodeField { BitPos = 64, BitLen = 8, Value = 7 },
-                EncFields = new[] { new OTAEncodeField { BitPos = 8, BitLen = 8, Value = 0x5A } }
+                EncFields = new[] { new OTAEncodeField { BitPos = 8, BitLen = 8, Value = 0x5A },
+                    new OTAEncodeField { BitPos = 72, BitLen = 24, Value = 0x123456 } }
             };
             // Hisi packet: id 0xD301, direction 3 at byte 22, Hisi message id at 24, sub id 0x105
             // (bytes 50-53 high, 58-61 low), uplink flag in byte 62, 10-byte message from byte 65.
@@ -178,7 +185,7 @@ namespace DorveTia.IO.Tests
                 Assert.Equal(34, result.Length);
                 Assert.Equal(new byte[] { 34, 0, 0xE3, 0xB0 }, result.Take(4));
                 Assert.Equal(data.Skip(4).Take(8), result.Skip(4).Take(8));
-                Assert.Equal(new byte[] { 2, 0x5A, 10, 0, 0x05, 0x01, 0, 0, 7, 0, 0, 0 }, result.Skip(12).Take(12));
+                Assert.Equal(new byte[] { 2, 0x5A, 10, 0, 0x05, 0x01, 0, 0, 7, 0x56, 0x34, 0x12 }, result.Skip(12).Take(12));
                 Assert.Equal(data.Skip(65).Take(10), result.Skip(24));
             }
             finally
