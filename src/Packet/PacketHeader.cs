@@ -605,9 +605,10 @@ namespace DorveTia.IO.Packet
             tmp = timeStampBytes[(beginindex - 1) % length];
             deltodecondstamp += (tmp << 8);
 
-            // Example: coarse 1000 and fine 0xFFFF give 1000 * 1250 + (long)(65535 * 0.025431314)
-            // = 1250000 + 1666 = 1251666.
-            timestamp = timestamp * 1250 + (long)(deltodecondstamp * 0.025431314f);
+            // The fine part is rounded to the nearest microsecond, so a timestamp written by
+            // SetPacketTimestampToBytes reads back as written. Example: coarse 1000 and fine 0xFFFF
+            // give 1000 * 1250 + Math.Round(65535 * 0.025431314) = 1250000 + 1667 = 1251667.
+            timestamp = timestamp * 1250 + (long)Math.Round(deltodecondstamp * 0.025431314f);
 
             return timestamp;
         }
@@ -707,15 +708,14 @@ namespace DorveTia.IO.Packet
         public static void SetPacketTimestampToBytes(byte[] buffer, int offset, long ts)
         {
             // Inverse of BytesToTimeStampEx: the quotient goes to bytes 6-11 and the remainder in
-            // microseconds becomes the fine part in bytes 4-5, rounded up so that BytesToTimeStampEx
-            // reads ts back. Example: ts = 1251666 gives coarse 1001 and remainder 416, and
-            // 416 / 0.0254313 ≈ 16357.8, stored as 16358.
+            // microseconds becomes the fine part in bytes 4-5. Example: ts = 1251666 gives coarse
+            // 1001 and remainder 416, and 416 / 0.0254313 ≈ 16357.
             long timestamp = ts / 1250;
             double deltatimestampdouble = (double)(ts - timestamp * 1250);
             deltatimestampdouble /= 0.025431314483284950;
             // Remainder is 0-1249, so the fine value is at most about 49113 and always fits in 2
             // bytes.
-            int deltatimestampint = (int)Math.Ceiling(deltatimestampdouble);
+            int deltatimestampint = (int)deltatimestampdouble;
             for (int i = 0; i < 6; i++)
             {
                 buffer[i + offset + 6] = (byte)(timestamp & (0xff));

@@ -29,10 +29,9 @@ namespace DorveTia.IO.Tests
             PacketHeader.FillData(buffer, 2, 16, 0xB0C0, header.TimeStamp);
             Assert.Equal(B0C0Packet.Take(12), buffer.Skip(2));
 
-            // Fine part: 625 µs is written rounded up as 24577 steps of 0.0254313 µs, so it reads
-            // back as 625; 0x8000 steps read as 833 µs.
+            // Fine part: 625 µs is 24576 steps of 1250/49152 µs; 0x8000 steps read as 833 µs.
             PacketHeader.SetPacketTimestampToBytes(buffer, 2, header.TimeStamp + 625);
-            Assert.Equal(new byte[] { 0x01, 0x60 }, buffer.Skip(6).Take(2));
+            Assert.Equal(new byte[] { 0x00, 0x60 }, buffer.Skip(6).Take(2));
             Assert.Equal(B0C0Packet.Skip(6).Take(6), buffer.Skip(8));
             buffer[7] = 0x80;
             Assert.Equal(header.TimeStamp + 833, PacketHeader.HeaderBytesToTimestamp(buffer, 2));
