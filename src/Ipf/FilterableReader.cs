@@ -121,7 +121,7 @@ namespace DorveTia.IO.Ipf
             if(headCount==1||LastCount==1)
             {
                 int fixstep=1;
-                while(current+fixstep<=this.TotalPackets)
+                while(current+fixstep<this.TotalPackets)
                 {
                     PeekPacketHeader(ref header, current + fixstep);
                     if (PacketHeader.IsTimeValidMessageId(header.MessageId) || PacketHeader.IsTimeStandardMessageId(header.MessageId))
@@ -260,10 +260,10 @@ namespace DorveTia.IO.Ipf
                     return _packetSortItems[mid].packetIndex;
                 }
 
-                // current keeps the smallest of low, mid and high, so it always stays within the
-                // list bounds.
+                // current keeps the smallest of low, mid and high, but not below 0, so it always
+                // stays within the list bounds; a target before every timestamp gives the first.
                 current = low < mid ? low : mid;
-                current = current < high ? current : high;
+                current = current < high ? current : System.Math.Max(high, 0);
             }
             return _packetSortItems[current].packetIndex;
 

@@ -153,7 +153,7 @@ namespace DorveTia.IO.Ipf
                         bit1 = (source[sourceBytePosition++] & BitMask1[freeSourceBit]);
                         bit1 = bit1 << (8 - freeSourceBit);
                         int bit2 = 0;
-                        if (freeSourceBit < bitNum)
+                        if (freeSourceBit < bitNum - i*8)
                         {
                             bit2 = source[sourceBytePosition] & BitMask2[8 - freeSourceBit];
                             bit2 = bit2 >> (freeSourceBit);
@@ -170,7 +170,7 @@ namespace DorveTia.IO.Ipf
                     targetTemp >>= 8 - freeBit;
                     targetTemp = target[target_currentBytePosition] | targetTemp;
                     target[target_currentBytePosition++] = (byte) targetTemp;
-                    if (freeBit < bitNum)
+                    if (freeBit < bitNum - i*8)
                     {
                         targetTemp = bit1 & BitMask1[8 - freeBit];
                         targetTemp <<= freeBit;

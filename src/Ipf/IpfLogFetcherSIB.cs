@@ -235,9 +235,16 @@ namespace DorveTia.IO.Ipf
             }
             if (validSegment)
             {
-                IpfLogFetcher.BitCopy(sibBytes, 0, data, 0, offset);
-                // The joined bits start at 0 in data; the length is the total bits joined.
-                sibMessages.Add(new SibMessage(data, 0, offset, aSibType));
+                // The joined bits follow any complete SIBs of this packet in data, from the next
+                // byte boundary; the length is the total bits joined.
+                int dataOffset = 0;
+                if (sibMessages.Count > 0)
+                {
+                    SibMessage lastSib = sibMessages[sibMessages.Count - 1];
+                    dataOffset = (lastSib.Offset + lastSib.Length + 7)/8*8;
+                }
+                IpfLogFetcher.BitCopy(sibBytes, 0, data, dataOffset, offset);
+                sibMessages.Add(new SibMessage(data, dataOffset, offset, aSibType));
             }
         }
 

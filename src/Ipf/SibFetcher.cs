@@ -79,10 +79,11 @@ namespace DorveTia.IO.Ipf
                 return 0;
             }
 
-            // The first segment is appended at endPosition and the position is not reset, so
-            // segments from an unfinished earlier sequence stay in front of it.
+            // A first segment starts a new sequence at the buffer start, so segments of an
+            // unfinished earlier sequence are dropped.
             if (ipfLogFetcherSib.isFirstPacket(data, beginIndex))
             {
+                endPosition = 0;
                 if (packetLength > buffer.Length - endPosition)
                 {
                     endPosition = 0;

@@ -290,6 +290,7 @@ namespace DorveTia.IO.Tests
             Assert.Equal(Pkt(7 * 40), Read(f, 40));
             f.CreateSortMap();
             Assert.Equal(5, f.GotoTimestamp(Ts(36) + Tz));
+            Assert.Equal(0, f.GotoTimestamp_half(Ts(0)));
             f.Dispose();
         }
 
@@ -324,6 +325,49 @@ namespace DorveTia.IO.Tests
             CheckSegBits(sibs[0], 7, 666);
             fetcher.Extract(Pkt(10), 0, Pkt(10).Length, 0x412F, ref sibs);
             CheckList(sibs, sibs[0].buffer);
+            // A first segment left unfinished is dropped when the next one comes.
+            Assert.Equal(new[] { 0, 0, 0, 1 }, new[] { 11, 11, 12, 13 }.Select(i => fetcher.Extract(Pkt(i), 0, Pkt(i).Length, 0x412F, ref sibs)).ToArray());
+            CheckSegBits(sibs[0], 7, 666);
+
+            // Choice 8 as CombineSegment reads it: a complete SIB (type 2, 113 bits) and the first
+            // segment of a type 7 SIB at bit 77; the SIB joined with Pkt(12) and Pkt(13) follows
+            // the complete one in data.
+            var p8 = new byte[50];
+            p8[12] = 0x04;
+            Bits(p8, 43, 8, 4); Bits(p8, 55, 2, 5); Bits(p8, 60, 0x70, 8);
+            for (int b = 0; b < 222; b++) Bits(p8, 77 + b, SegBit(b) ? 1 : 0, 1);
+            PacketHeader.FillData(p8, 0, 50, 0x412F, Ts(9));
+            var buf = new byte[1024];
+            Assert.Equal(2, new IpfLogFetcherSIB().ReadSib(new MemoryStream(p8.Concat(Pkt(12)).Concat(Pkt(13)).ToArray()), 50, buf, ref sibs));
+            Assert.Equal(new[] { 2, 0, 113, 120 }, new[] { sibs[0].Type, sibs[0].Offset, sibs[0].Length, sibs[1].Offset });
+            Assert.Equal(0, Get(buf, 0, 9));
+            CheckSegBits(sibs[1], 7, 666);
+        }
+
+        [Fact]
+        public void BitCopyStaysInsideItsRun()
+        {
+            var target = new byte[] { 0, 0, 0xFF };
+            IpfLogFetcher.BitCopy(new byte[] { 0xAB, 0xCD }, 0, target, 4, 12);
+            Assert.Equal(new byte[] { 0x0A, 0xBC, 0xFF }, target);
+            target = new byte[2];
+            IpfLogFetcher.BitCopy(new byte[] { 0xAB, 0xCD }, 4, target, 0, 12);
+            Assert.Equal(new byte[] { 0xBC, 0xD0 }, target);
+        }
+
+        [Fact]
+        public void SegmentIndexVerifyChecksEveryBlock()
+        {
+            // Count 2 at byte 4, block offsets from byte 16428: block 0 set, block 1 zero.
+            var t = typeof(IpfWriter).Assembly.GetType("DorveTia.IO.Ipf.FileInfo.SegmentIndex");
+            var b = new byte[17452];
+            b[4] = 2; b[16428] = 1;
+            var args = new object[] { b, 0, null };
+            t.GetMethod("FromBytes").Invoke(null, args);
+            Assert.False((bool)t.GetMethod("Verfiy").Invoke(args[2], null));
+            b[16432 + 1] = 1;
+            t.GetMethod("FromBytes").Invoke(null, args);
+            Assert.True((bool)t.GetMethod("Verfiy").Invoke(args[2], null));
         }
 
         static void CheckList(List<SibMessage> sibs, byte[] data)

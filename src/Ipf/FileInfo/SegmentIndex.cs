@@ -45,7 +45,7 @@ namespace DorveTia.IO.Ipf.FileInfo
                 return false;
             }
             int offset = 0;
-            while (offset < FixedPart.Count)
+            while (offset < FixedPart.Count*4)
             {
                 fixed (byte* blockOffsets = this.FixedPart.BlockOffsets)
                 {
@@ -58,7 +58,6 @@ namespace DorveTia.IO.Ipf.FileInfo
                         return false;
                     }
                 }
-                offset++;
             }
 
             return true;
