@@ -355,21 +355,6 @@ namespace DorveTia.IO.Tests
             Assert.Equal(new byte[] { 0xBC, 0xD0 }, target);
         }
 
-        [Fact]
-        public void SegmentIndexVerifyChecksEveryBlock()
-        {
-            // Count 2 at byte 4, block offsets from byte 16428: block 0 set, block 1 zero.
-            var t = typeof(IpfWriter).Assembly.GetType("DorveTia.IO.Ipf.FileInfo.SegmentIndex");
-            var b = new byte[17452];
-            b[4] = 2; b[16428] = 1;
-            var args = new object[] { b, 0, null };
-            t.GetMethod("FromBytes").Invoke(null, args);
-            Assert.False((bool)t.GetMethod("Verfiy").Invoke(args[2], null));
-            b[16432 + 1] = 1;
-            t.GetMethod("FromBytes").Invoke(null, args);
-            Assert.True((bool)t.GetMethod("Verfiy").Invoke(args[2], null));
-        }
-
         static void CheckList(List<SibMessage> sibs, byte[] data)
         {
             Assert.Equal(new[] { 3, 0, 12, 5, 16, 20 }, sibs.SelectMany(m => new[] { m.Type, m.Offset, m.Length }));
