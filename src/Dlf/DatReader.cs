@@ -79,7 +79,7 @@ namespace DorveTia.IO.Dlf
             FileName = fileName;
             if (string.Equals(Path.GetExtension(fileName), ".dat", StringComparison.OrdinalIgnoreCase) || string.Equals(Path.GetExtension(fileName), ".rct", StringComparison.OrdinalIgnoreCase))
             {
-                var fileStream = new FileStream(fileName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+                var fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 var fileNameInfo = new BinaryReader(fileStream);
                 FileNameInfos.Add(new Tuple<string, string>("", fileName), fileNameInfo);
             }

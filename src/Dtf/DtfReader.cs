@@ -176,8 +176,8 @@ namespace  DorveTia.IO.Dtf{
         public int ReadData(byte[] data, int offset, int length)
         {
             int result = reader.Read(data, offset, length);
-            // The decrypted span is packetLength from the last Next call, not length.
-            return result > 0 ? DtfUtil.XorDecrypt(ref data, offset, packetLength) : result;
+            // The decrypted span is the bytes just read.
+            return result > 0 ? DtfUtil.XorDecrypt(ref data, offset, result) : result;
 
         }
 
@@ -186,7 +186,7 @@ namespace  DorveTia.IO.Dtf{
             var oldPos = reader.BaseStream.Position;
             reader.BaseStream.Position  =  position;
             var result = reader.Read(data, 0, length);
-            result = result > 0 ? DtfUtil.XorDecrypt(ref data, 0, packetLength) : result;
+            result = result > 0 ? DtfUtil.XorDecrypt(ref data, 0, result) : result;
 
             // Restores the position so sequential reading is unaffected.
             reader.BaseStream.Position = oldPos;

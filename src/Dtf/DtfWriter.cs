@@ -100,8 +100,9 @@ namespace DorveTia.IO.Dtf
             }
             this.bw.Close();
             this.dataFile.Close();
-            // bw is not cleared here, so GetFilePosition after Close reads a closed stream rather
-            // than returning -1.
+            // Clearing the name lets Open take the same name again; GetFilePosition then returns -1.
+            this.bw = null;
+            this.fileName = null;
             this.dataFile = null;
         }
 

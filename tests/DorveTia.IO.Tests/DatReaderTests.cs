@@ -68,7 +68,8 @@ namespace DorveTia.IO.Tests
             var hw = Write("HUAWEI_LTE_1.dat", Hw4G, Hw4GType7);
             var zte = Write("ZTE_NR_1.dat", Zte5G);
             var reader = new DatReader();
-            reader.Open(hw);
+            // Only reading is asked, so a file others hold for reading alone opens.
+            using (File.Open(hw, FileMode.Open, FileAccess.Read, FileShare.Read)) reader.Open(hw);
             reader.Open(zte);
 
             var headers = new List<DatPacketHeader>();

@@ -25,6 +25,11 @@ namespace DorveTia.IO.Tests
                 {
                     writer.Open(file);
                     writer.Write(first, 0, first.Length);
+                    // Closed, the same name opens again (anew).
+                    writer.Close();
+                    Assert.Equal(-1, writer.GetFilePosition());
+                    writer.Open(file);
+                    writer.Write(first, 0, first.Length);
                     writer.Write(second.Take(12).ToArray(), second, 12, 35);
                     Assert.Equal(109, writer.GetFilePosition());
                 }
@@ -47,9 +52,12 @@ namespace DorveTia.IO.Tests
                     Assert.Equal(second, data.Take(47));
 
                     var read = new byte[62];
-                    reader.ReadDataByPosition(read, 0, 62);
+                    Assert.Equal(62, reader.ReadDataByPosition(read, 0, 62));
                     Assert.Equal(first, read);
                     Assert.Equal(109, reader.GetPosition());
+                    reader.GotoPosition(0);
+                    Assert.Equal(62, reader.ReadData(read, 0, 62));
+                    Assert.Equal(first, read);
                 }
             }
             finally

@@ -170,7 +170,8 @@ namespace DorveTia.IO.Tests
             Assert.Equal(Ts(0) + Tz, r.BeginTimestamp());
             Assert.Equal(Ts(n - 1) + Tz, r.EndTimestamp());
             Assert.Equal(PacketHeader.MSTimestampToDateTime(Ts(n - 1) + Tz), r.EndTime);
-            Assert.InRange(r.GetRecordTime(), DateTime.Now.AddMinutes(-5), DateTime.Now);
+            if (version == 5) Assert.Equal(PacketHeader.MSTimestampToDateTime(Ts(0)), r.GetRecordTime());
+            else Assert.InRange(r.GetRecordTime(), DateTime.Now.AddMinutes(-5), DateTime.Now);
             var codes = Enumerable.Range(0, n).GroupBy(Id).ToDictionary(g => g.Key, g => g.Count());
             Assert.Equal(codes.OrderBy(c => c.Key), r.LogCodes.OrderBy(c => c.Key));
             Assert.Equal(File.ReadAllBytes(file).Skip(80).Take(20), r.GetId());
@@ -178,6 +179,26 @@ namespace DorveTia.IO.Tests
             Assert.Equal(new[] { Lat, Lon, Lat + 50, Lon }, new[] { r.BeginLatitude, r.BeginLongitude, r.EndLatitude, r.EndLongitude });
             Assert.Equal(GisDistance.GetDistanceMeter(Lat, Lon, Lat + 50, Lon), r.GetGpsDistance());
             Assert.True(r.GetGpsDistance() > 0);
+            r.Close();
+        }
+
+        [Fact]
+        public void V5ReadsCuRecordAtBeginIndex()
+        {
+            string cu = Path.Combine(dir, "c.cu"), ipx = Path.Combine(dir, "c.ipx");
+            // 16 vendor bytes, then a record: id 0xB800, 7-byte time, payload length 4, payload.
+            byte[] rec = new byte[] { 0x00, 0xB8 }.Concat(BitConverter.GetBytes(Ts(0)).Take(7)).Concat(new byte[] { 4, 0, 1, 2, 3, 4 }).ToArray();
+            File.WriteAllBytes(cu, new byte[16].Concat(rec).ToArray());
+            using (var w = new IpxWriterV5(cu))
+            {
+                w.Open(ipx);
+                Assert.Equal(1, w.Write(rec, 0, rec.Length, 16));
+            }
+            IReader r = IpfReaderManager.CreateReader(ipx, "");
+            Assert.True(r.Open(ipx));
+            var buf = new byte[30];
+            Assert.Equal(16, r.Read(0, ref buf, 5));
+            Assert.Equal(new byte[] { 16, 0, 0x00, 0xB8, 1, 2, 3, 4 }, buf.Skip(5).Take(4).Concat(buf.Skip(17).Take(4)));
             r.Close();
         }
 

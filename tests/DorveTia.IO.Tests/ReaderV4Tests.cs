@@ -85,7 +85,7 @@ namespace DorveTia.IO.Tests
                 Assert.Equal(Time(0), reader.BeginTimestamp());
                 Assert.Equal(Time(Packets - 1), reader.EndTimestamp());
                 Assert.Equal(PacketHeader.MSTimestampToDateTime(Time(0)), reader.BeginTime);
-                Assert.True(Math.Abs((reader.GetRecordTime() - DateTime.Now).TotalMinutes) < 1);
+                Assert.Equal(PacketHeader.MSTimestampToDateTime(BaseCoarse * 1250), reader.GetRecordTime());
 
                 Assert.Equal(12, reader.LogCodes[0x1FF1]);
                 Assert.Equal(Packets, reader.LogCodes.Values.Sum());

@@ -142,9 +142,15 @@ namespace DorveTia.IO.Tests
                 }
                 return w;
             }
+            // Longer files already there are replaced whole, by Close and by Close(1).
+            File.WriteAllBytes(Path.Combine(dir, "x.ipf"), new byte[70000]);
+            File.WriteAllBytes(Path.Combine(dir, "c.ipf"), new byte[70000]);
             var writer = new IpfWriterV4(dlf, id);
             writer.Open(Path.Combine(dir, "x.ipf"));
             Fill(writer).Close();
+            writer = new IpfWriterV4(dlf, id);
+            writer.Open(Path.Combine(dir, "c.ipf"));
+            Fill(writer).Close(1);
             var stream = new MemoryStream();
             writer = new IpfWriterV4(dlf, id);
             writer.Open(Path.Combine(dir, "m.ipf"), stream);
@@ -161,6 +167,14 @@ namespace DorveTia.IO.Tests
             Assert.Equal(new[] { 0, 78, 125 }, new[] { I32(f, 55252), I32(f, 55256), I32(f, 55260) });
             Block(f, 55264, 3, 55252, "1002=1 1FF1=1 B800=1");
             Assert.Equal(55264 + 57, f.Length);
+            Assert.Equal(f.Length, new FileInfo(Path.Combine(dir, "c.ipf")).Length);
+            // The recording time is the begin time; a message id 256 times in a segment counts 256.
+            Assert.Equal(T0 * 1250, I64(f, 32));
+            writer = new IpfWriterV4(dlf);
+            writer.Open(Path.Combine(dir, "n.ipf"));
+            for (int i = 0; i < 256; i++) writer.Write(packets[0], 0, 62, 0, null, 0, 0);
+            writer.Close();
+            Assert.Equal("B800=256", Ids(File.ReadAllBytes(Path.Combine(dir, "n.ipf")), 37800 + 44, 4, 4096));
 
             // The caller's stream stays open, holds the same index and no file is written.
             Assert.False(File.Exists(Path.Combine(dir, "m.ipf")));
@@ -195,6 +209,14 @@ namespace DorveTia.IO.Tests
             Segment(f, 37800, 1, "1002=1 1FF1=1 B800=1", 55288);
             Block(f, 55288, 3, 55252, "1002=1 1FF1=1 B800=1");
             Assert.Equal(55288 + 57, f.Length);
+            // The recording time is the begin time; a message id 256 times in a segment counts 256.
+            Assert.Equal(T0 * 1250, I64(f, 32));
+            using (var w = new IpxWriterV5(dlf))
+            {
+                w.Open(Path.Combine(dir, "n.ipx"));
+                for (int i = 0; i < 256; i++) w.Write(packets[0], 0, 62, 0);
+            }
+            Assert.Equal("B800=256", Ids(File.ReadAllBytes(Path.Combine(dir, "n.ipx")), 37800 + 44, 4, 4096));
         }
 
         [Fact]

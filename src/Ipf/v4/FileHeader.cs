@@ -115,8 +115,7 @@ namespace DorveTia.IO.Ipf.v4
 					throw new IpfFileException("Data file name out of 256.");
 				}
 
-				// Written with Encoding.Default but read back with UTF-8, so only text that both
-				// encodings map to the same bytes round-trips unchanged.
+				// Written with Encoding.Default, which ReadV4PartFromBytes and the readers decode.
 				byte[] bytes = Encoding.Default.GetBytes(fileName);
 				Buffer.BlockCopy(bytes, 0, buffer, nextPosition, bytes.Length);
 
@@ -158,9 +157,9 @@ namespace DorveTia.IO.Ipf.v4
 			for (int i = 0; i < 1; i++)
 			{
 				nextPosition = pp;
-				// Reads 256 bytes as UTF-8, so unused slot bytes stay in the string as trailing
-				// '\0' characters.
-				string fileName = Encoding.UTF8.GetString(buffer, nextPosition, 256);
+				// Reads 256 bytes with Encoding.Default, as written, so unused slot bytes stay in the
+				// string as trailing '\0' characters.
+				string fileName = Encoding.Default.GetString(buffer, nextPosition, 256);
 				this.DataFileNames.Add(fileName);
 
 				pp += 512;

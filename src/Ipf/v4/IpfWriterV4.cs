@@ -541,8 +541,7 @@ namespace DorveTia.IO.Ipf.v4
             }
             else
             {
-                // The segment count is cut to a byte and wraps: 255 + 1 stores 0.
-                segmentIndex.MessageIds[messageId] = (ushort)(byte)(segmentIndex.MessageIds[messageId] + 1);
+                segmentIndex.MessageIds[messageId] = (ushort)(segmentIndex.MessageIds[messageId] + 1);
             }
         }
 
@@ -828,7 +827,7 @@ namespace DorveTia.IO.Ipf.v4
             // Copies the whole in-memory image, header included, to fileName.
             MemoryStream MemoryStreamRead = fileStream as MemoryStream;
             FileStream fileStreamWrite = null;
-            fileStreamWrite = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            fileStreamWrite = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
             MemoryStreamRead.WriteTo(fileStreamWrite);
             fileStreamWrite.Close();
             MemoryStreamRead.Close();
@@ -876,7 +875,7 @@ namespace DorveTia.IO.Ipf.v4
                     }
                     if (!isIpxFilterStream)
                     {
-                        fileStreamWrite = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                        fileStreamWrite = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
                         MemoryStreamRead.WriteTo(fileStreamWrite);
                         fileStreamWrite.Close();
                     }
@@ -937,9 +936,9 @@ namespace DorveTia.IO.Ipf.v4
         {
             if (fileHeader.FixedPart.RecordingTime == 0)
             {
-                // A BeginTime above MaxTimestamp is used directly; otherwise the current local
-                // time is recorded.
-                if (fileHeader.FixedPart.BeginTime > PacketHeader.MaxTimestamp)
+                // A valid BeginTime (above 0, below MaxTimestamp) is used directly; otherwise the
+                // current local time is recorded.
+                if (fileHeader.FixedPart.BeginTime > 0 && fileHeader.FixedPart.BeginTime < PacketHeader.MaxTimestamp)
                 {
                     fileHeader.FixedPart.RecordingTime = fileHeader.FixedPart.BeginTime;
                 }

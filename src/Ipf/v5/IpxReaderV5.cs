@@ -565,7 +565,7 @@ namespace DorveTia.IO.Ipf.v5
                             return -1;
                         }
                         sourceFileStream.Read(bufferCU, 0, 11 + cucoolen);
-                        int cuRead = this.cuFileParser.CuToDlfPacket(bufferCU, data, 0, ref packetHeaderCU);
+                        int cuRead = this.cuFileParser.CuToDlfPacket(bufferCU, data, beginIndex, ref packetHeaderCU);
 
                         return cuRead;
                     }
@@ -2220,57 +2220,60 @@ namespace DorveTia.IO.Ipf.v5
 
         public void ProcessFilterComplete()
         {
-            if (filterHelper == null)
+            lock (lockobject)
             {
-                //异步情况，可能屏蔽已取消了
-                return;
-            }
-            if (filterHelper.IsCompleted)
-            {
-                return;
-            }
-
-            if (fileHeader.FixedPart.SizeOfSegment <= MaxBatchSegmentNum)
-            {
-                return;
-            }
-
-            LoggingService.Debug("ProcessFilterComplete start");
-            for (int i = MaxBatchSegmentNum; i < fileHeader.FixedPart.SizeOfSegment; i++)
-            {
-                bool loadBlockIndex = false;
-
-                for (int k1 = 0; k1 < filterCondition.MessageIds.Count; k1++)
+                if (filterHelper == null || filterCondition == null)
                 {
-                    if (this.segmentIndexes[i] == null)
-                    {
-                        LoadSegments(i);
-                    }
-                    if (this.segmentIndexes[i] != null && this.segmentIndexes[i].MessageIds.ContainsKey(filterCondition.MessageIds[k1]))
-                    {
-                        loadBlockIndex = true;
-                        break;
-                    }
+                    //异步情况，可能屏蔽已取消了
+                    return;
                 }
-                if (loadBlockIndex)
-                {
-                    LoadBlockIndexOfSegment(i);
-                }
-                if (this.segmentIndexes[i] == null)
+                if (filterHelper.IsCompleted)
                 {
                     return;
                 }
-                for (int j = 0; j < segmentIndexes[i].FixedPart.Count; j++)
+
+                if (fileHeader.FixedPart.SizeOfSegment <= MaxBatchSegmentNum)
                 {
-                    if (i == fileHeader.FixedPart.SizeOfSegment - 1 && j == segmentIndexes[i].FixedPart.Count - 1)
-                    {
-                        break;
-                    }
-                    filterHelper.DoFilter(blockIndexes[j], ++lastBlockNo, loadBlockIndex);
+                    return;
                 }
+
+                LoggingService.Debug("ProcessFilterComplete start");
+                for (int i = MaxBatchSegmentNum; i < fileHeader.FixedPart.SizeOfSegment; i++)
+                {
+                    bool loadBlockIndex = false;
+
+                    for (int k1 = 0; k1 < filterCondition.MessageIds.Count; k1++)
+                    {
+                        if (this.segmentIndexes[i] == null)
+                        {
+                            LoadSegments(i);
+                        }
+                        if (this.segmentIndexes[i] != null && this.segmentIndexes[i].MessageIds.ContainsKey(filterCondition.MessageIds[k1]))
+                        {
+                            loadBlockIndex = true;
+                            break;
+                        }
+                    }
+                    if (loadBlockIndex)
+                    {
+                        LoadBlockIndexOfSegment(i);
+                    }
+                    if (this.segmentIndexes[i] == null)
+                    {
+                        return;
+                    }
+                    for (int j = 0; j < segmentIndexes[i].FixedPart.Count; j++)
+                    {
+                        if (i == fileHeader.FixedPart.SizeOfSegment - 1 && j == segmentIndexes[i].FixedPart.Count - 1)
+                        {
+                            break;
+                        }
+                        filterHelper.DoFilter(blockIndexes[j], ++lastBlockNo, loadBlockIndex);
+                    }
+                }
+                filterHelper.IsCompleted = true;
+                LoggingService.Debug("ProcessFilterComplete end.");
             }
-            filterHelper.IsCompleted = true;
-            LoggingService.Debug("ProcessFilterComplete end.");
         }
 
         public void SetFilterOff()

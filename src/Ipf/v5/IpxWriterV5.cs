@@ -377,7 +377,7 @@ namespace DorveTia.IO.Ipf.v5
             }
             else
             {
-                s.MessageIds[messageId] = (ushort)(byte)(s.MessageIds[messageId] + 1);
+                s.MessageIds[messageId] = (ushort)(s.MessageIds[messageId] + 1);
             }
 
         }
@@ -774,11 +774,11 @@ namespace DorveTia.IO.Ipf.v5
 
         private void CheckRecrodTime()
         {
-            // A begin time above MaxTimestamp becomes the recording time; otherwise the current
-            // local time is taken.
+            // A valid begin time (above 0, below MaxTimestamp) becomes the recording time;
+            // otherwise the current local time is taken.
             if (fileHeader.FixedPart.RecordingTime == 0)
             {
-                if (fileHeader.FixedPart.BeginTime > PacketHeader.MaxTimestamp)
+                if (fileHeader.FixedPart.BeginTime > 0 && fileHeader.FixedPart.BeginTime < PacketHeader.MaxTimestamp)
                 {
                     fileHeader.FixedPart.RecordingTime = fileHeader.FixedPart.BeginTime;
                 }
