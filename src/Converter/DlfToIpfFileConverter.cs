@@ -280,12 +280,13 @@ namespace DorveTia.IO.Converter {
                                         int ret = ipfWriter.Write(buffer, 0, readLength);
                                         if (ret == ErrorPacket) {
                                             LoggingService.Error("Found bad gps packet.");
-                                            continue;
                                         }
-                                        if (!(ret > 0)) {
+                                        else if (!(ret > 0)) {
                                             return "Write ipf file error2, code=" + ret;
                                         }
-                                        readLength = dlfReader.Next(ref buffer, 0);
+                                        do {
+                                            readLength = dlfReader.Next(ref buffer, 0);
+                                        } while (readLength == ErrorPacket);
                                         if (readLength <= 0) {
                                             break;
                                         }
@@ -493,12 +494,13 @@ namespace DorveTia.IO.Converter {
                                         int ret = ipfWriter.Write(buffer, 0, readLength, (uint)(dlfReader.GetPosition() - readLength), null, 0, 0);
                                         if (ret == ErrorPacket) {
                                             LoggingService.Error("Found bad gps packet.");
-                                            continue;
                                         }
-                                        if (ret < 0) {
+                                        else if (ret < 0) {
                                             return "Write ipf file error2, code=" + ret;
                                         }
-                                        readLength = dlfReader.Next(ref buffer, 0);
+                                        do {
+                                            readLength = dlfReader.Next(ref buffer, 0);
+                                        } while (readLength == ErrorPacket);
                                         if (readLength <= 0) {
                                             break;
                                         }
@@ -541,7 +543,8 @@ namespace DorveTia.IO.Converter {
                                 return "Write ipf file error, code=" + readLength;
                             }
                             // Splits on packet count: once more than 16,581,375 packets have been
-                            // written, output moves to base_splitipf_(NNNN).ipx.
+                            // written to the current file, output moves to
+                            // base_splitipf_(NNNN).ipx.
                             if ((count) > 16581375)
                             {
                                 LoggingService.Info("Splite file cause by:" + string.Format("{0:X000}",this.packetHeader.MessageId));
@@ -551,6 +554,7 @@ namespace DorveTia.IO.Converter {
                                 ipfWriter=new IpfWriterV4(fileName);
                                 string ipfWriterNew = FileConverterUtil.NamingIpx(dir, FileConvertType.Dlf2Ipx,fileIndex);//在ipf后缀就改为了ipx
                                 ipfWriter.Open(ipfWriterNew, null);
+                                count = 0;
                             }
                             //当需要显示进度的时候，通过事件通知进度条
                             ShowProgress(count++, sw.ElapsedMilliseconds);
@@ -684,7 +688,8 @@ namespace DorveTia.IO.Converter {
             // count is shifted by one so that reports fire on the 10000th, 20000th and later
             // packets.
             ++count;
-            this.convertArgs.ProcessedCount++;
+            // The forced final report counts no packet of its own.
+            if (!force) this.convertArgs.ProcessedCount++;
             // Events are limited to every 10,000 packets unless forced, keeping UI updates cheap.
             if (!force && count % 10000 != 0) return;
 

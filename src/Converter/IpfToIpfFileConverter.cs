@@ -78,8 +78,10 @@ namespace DorveTia.IO.Converter
             // zero.
             this.convertArgs.TotalFileSize = rawFileInfo.Length;
             this.convertArgs.CurrentFileSize = 0;
+            this.convertArgs.ProcessedCount = 0;
 
             IReader reader;
+            IpfWriter ipfWriter = null;
             int packet_size = 10520;
             packet = new byte[packet_size];
 
@@ -97,7 +99,7 @@ namespace DorveTia.IO.Converter
             try
             {
                 //--CREATE OUTPUT FILE------------------
-                var ipfWriter = new IpfWriter();
+                ipfWriter = new IpfWriter();
                 ipfWriter.Open(ipfFileName, false);
 
                 // Stays 0 if the header reader fails, so timestamps are then written unshifted.
@@ -229,6 +231,11 @@ namespace DorveTia.IO.Converter
             catch (Exception exp)
             {
                 LoggingService.Error(exp);
+                // Closes the output when the reader could not be created or opened.
+                if (ipfWriter != null)
+                {
+                    ipfWriter.Close();
+                }
                 return string.Empty;
             }
 
@@ -242,7 +249,11 @@ namespace DorveTia.IO.Converter
         private void ShowProgress(long count, long elapsedMilliseconds, bool force = false)
         {
             count++;
-            this.convertArgs.ProcessedCount++;
+            // The forced final report counts no packet of its own.
+            if (!force)
+            {
+                this.convertArgs.ProcessedCount++;
+            }
 
             if (force || count % 10000 == 0)
             {

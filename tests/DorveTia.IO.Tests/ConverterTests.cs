@@ -105,8 +105,10 @@ namespace DorveTia.IO.Tests
         [Fact]
         public void DlfToIpf_TimeJumpSplitsFileAndShortRunTakesLastGoodTime()
         {
-            // 0x1234 takes no time adjustment, so it keeps its own time in the replayed run.
-            var head = new[] { Packet(Gsm, T0), Packet(Gsm, T0 + Sec), Packet(Lte, T0 + 7200 * Sec), Packet(0x1234, T0 + Sec / 2), Packet(Lte, T0 + 7201 * Sec), Packet(Gsm, T0 + 2 * Sec) };
+            // 0x1234 takes no time adjustment, so it keeps its own time in the replayed run; the
+            // oversize packet and the unparsable GPS packet in that run are skipped.
+            var head = new[] { Packet(Gsm, T0), Packet(Gsm, T0 + Sec), Packet(Lte, T0 + 7200 * Sec), Packet(Gsm, T0, 12000), Packet(0x1234, T0 + Sec / 2),
+                Packet(GpsId, T0 + Sec, 47), Packet(Lte, T0 + 7201 * Sec), Packet(Gsm, T0 + 2 * Sec) };
             var jumped = Enumerable.Range(0, 12).Select(i => Packet(Gsm, T0 + (10800 + i) * Sec)).ToList();
             string dlf = Dlf("log.dlf", head.Concat(jumped));
             string outDir = Directory.CreateDirectory(Path.Combine(dir, "out")).FullName;
@@ -170,6 +172,11 @@ namespace DorveTia.IO.Tests
             Assert.Null(conv.ConvertFile(ipf, null));
 
             Assert.Equal(new[] { packets[0], packets[2], packets[3] }, ReadAll(Path.Combine(dir, "log_flt.ipf")));
+            // An input of unknown version fails, and its output is closed again.
+            string bad = Path.Combine(dir, "bad.ipf");
+            File.WriteAllBytes(bad, new byte[] { 0, 0, 0, 0, 0, 9 });
+            Assert.Equal("", conv.ConvertFile(bad, null));
+            Assert.False(IpfWriter.IsWriting(conv.GetLastIpfFileName()));
         }
 
         [Fact]
