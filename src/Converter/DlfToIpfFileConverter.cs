@@ -284,9 +284,13 @@ namespace DorveTia.IO.Converter {
                                         else if (!(ret > 0)) {
                                             return "Write ipf file error2, code=" + ret;
                                         }
+                                        // Packets the main loop passed over before the time
+                                        // check are passed over here too.
                                         do {
                                             readLength = dlfReader.Next(ref buffer, 0);
-                                        } while (readLength == ErrorPacket);
+                                        } while (readLength == ErrorPacket || (readLength > 0 &&
+                                            !(PacketHeader.Parse(this.packetHeader, buffer, 0) &&
+                                              this.logmaskSearcher.IsIncludeMessageId(this.packetHeader.MessageId))));
                                         if (readLength <= 0) {
                                             break;
                                         }
@@ -498,9 +502,13 @@ namespace DorveTia.IO.Converter {
                                         else if (ret < 0) {
                                             return "Write ipf file error2, code=" + ret;
                                         }
+                                        // Packets the main loop passed over before the time
+                                        // check are passed over here too.
                                         do {
                                             readLength = dlfReader.Next(ref buffer, 0);
-                                        } while (readLength == ErrorPacket);
+                                        } while (readLength == ErrorPacket || (readLength > 0 &&
+                                            !(PacketHeader.Parse(this.packetHeader, buffer, 0) &&
+                                              this.logmaskSearcher.IsIncludeMessageId(this.packetHeader.MessageId))));
                                         if (readLength <= 0) {
                                             break;
                                         }

@@ -271,6 +271,10 @@ namespace DorveTia.IO.Converter
             this.lastTimeStamp = 0;
             this.exceptionPacketNum = 0;
             this.breakPosition = 0;
+            // A run that ended with null left these set; the new output starts empty.
+            this.dlfFilterLen = 0;
+            this.dlfFilterTotalLen = 0;
+            this.convertedPacket = 0;
             int discardCount = 0;
             Stopwatch watch = Stopwatch.StartNew();
 
@@ -609,13 +613,20 @@ namespace DorveTia.IO.Converter
                     while (dlfReader.GetPosition() < markPos - length)
                     {
                         int adjustLength = dlfReader.Next(ref this.adjustBuffer);
+                        // An oversize packet is passed over, as in the main loop.
+                        if (adjustLength == -4)
+                        {
+                            continue;
+                        }
                         if (adjustLength <= 0)
                         {
                             break;
                         }
 
                         bool res = PacketHeader.Parse(this.adjustPacketHeader, this.adjustBuffer);
-                        if (!res)
+                        // Packets the main loop passed over before the time check stay out here
+                        // too.
+                        if (!res || !this.logmaskSearcher.IsIncludeMessageIdInt(this.adjustPacketHeader.MessageId))
                         {
                             continue;
                         }
@@ -634,13 +645,29 @@ namespace DorveTia.IO.Converter
                         {
                             continue;
                         }
-                        if (0 < PacketInfo.GetSubIdNum(this.packetHeader.MessageId))
+                        if (0 < PacketInfo.GetSubIdNum(this.adjustPacketHeader.MessageId))
                         {
-                            System.UInt32 extendDataTmp = PacketDecoder.GetSubID(ref subId, ref subLen1, ref subLen2, ref subLen3, 0, (uint)packetHeader.MessageId, this.buffer, 12, (uint)(length * 8));
+                            System.UInt32 extendDataTmp = PacketDecoder.GetSubID(ref subId, ref subLen1, ref subLen2, ref subLen3, 0, (uint)adjustPacketHeader.MessageId, this.adjustBuffer, 12, (uint)(adjustLength * 8));
                         }
                         this.subid = (ushort)(this.subId >> 16);
                         extendData = new byte[2];
                         this.offsetInFile = (UInt32)(dlfReader.GetPosition() - adjustLength);
+                        if (isLogCodeFilter)
+                        {
+                            // As in the main loop, the packet goes into the reduced log and is
+                            // indexed at its offset there.
+                            if (this.dlfFilterLen + adjustLength > 65536)
+                            {
+                                ByteConverter.WriteBufferToFile(this.dlfbuffer, (int)this.dlfFilterLen, this.DlffileStream);
+                                dlfFilterLen = 0;
+                                this.convertedPacket = 0;
+                            }
+                            this.offsetInFile = (UInt32)this.dlfFilterTotalLen;
+                            Buffer.BlockCopy(this.adjustBuffer, 0, dlfbuffer, (int)this.dlfFilterLen, adjustLength);
+                            this.dlfFilterTotalLen += adjustLength;
+                            this.dlfFilterLen += (UInt32)adjustLength;
+                            this.convertedPacket++;
+                        }
                         int convRes = this.ipfWriteridx.Write(this.adjustBuffer, 0, adjustLength, this.offsetInFile, this.extendData, this.extendDataLength, this.subid);
                         if (convRes <= 0)
                         {

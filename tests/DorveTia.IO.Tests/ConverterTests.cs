@@ -89,7 +89,9 @@ namespace DorveTia.IO.Tests
         [Fact]
         public void DlfToIpx_LogmaskKeepsOnlyMaskedIdsAndGps()
         {
-            string dlf = Dlf("log.dlf", new[] { Packet(Gsm, T0), Packet(Lte, T0), Gps(T0), Packet(Gsm, T0 + Sec) });
+            // The masked-out packet inside the jumped run stays out of the replay as well.
+            string dlf = Dlf("log.dlf", new[] { Packet(Gsm, T0), Packet(Lte, T0), Gps(T0), Packet(Gsm, T0 + Sec),
+                Packet(Lte, T0 + 7200 * Sec), Packet(Gsm, T0 + 7200 * Sec), Packet(Lte, T0 + Sec) });
             var conv = new DlfToIpfFileConverter();
             conv.SetFilterLogmask("B0E2");
             int progress = 0;
@@ -98,7 +100,7 @@ namespace DorveTia.IO.Tests
             Assert.Null(conv.ConvertFile(dlf, null));
 
             var ids = ReadAll(conv.GetLastIpfFileName()).Select(p => BitConverter.ToUInt16(p, 2));
-            Assert.Equal(new[] { Lte, GpsId }, ids);
+            Assert.Equal(new[] { Lte, GpsId, Lte, Lte }, ids);
             Assert.Equal(1, progress);
         }
 
@@ -106,9 +108,9 @@ namespace DorveTia.IO.Tests
         public void DlfToIpf_TimeJumpSplitsFileAndShortRunTakesLastGoodTime()
         {
             // 0x1234 takes no time adjustment, so it keeps its own time in the replayed run; the
-            // oversize packet and the unparsable GPS packet in that run are skipped.
+            // oversize packet, the one with a bad time and the unparsable GPS packet are skipped.
             var head = new[] { Packet(Gsm, T0), Packet(Gsm, T0 + Sec), Packet(Lte, T0 + 7200 * Sec), Packet(Gsm, T0, 12000), Packet(0x1234, T0 + Sec / 2),
-                Packet(GpsId, T0 + Sec, 47), Packet(Lte, T0 + 7201 * Sec), Packet(Gsm, T0 + 2 * Sec) };
+                Packet(Gsm, 2 * PacketHeader.MaxTimestamp), Packet(GpsId, T0 + Sec, 47), Packet(Lte, T0 + 7201 * Sec), Packet(Gsm, T0 + 2 * Sec) };
             var jumped = Enumerable.Range(0, 12).Select(i => Packet(Gsm, T0 + (10800 + i) * Sec)).ToList();
             string dlf = Dlf("log.dlf", head.Concat(jumped));
             string outDir = Directory.CreateDirectory(Path.Combine(dir, "out")).FullName;
@@ -200,6 +202,9 @@ namespace DorveTia.IO.Tests
             var packets = new[] { Packet(Gsm, T0), Packet(Gsm, T0), Packet(Lte, T0), Packet(Gsm, T0 + Sec), Gps(T0 + Sec), Packet(Lte, T0 + 2 * Sec, 30) };
             string dlf = Dlf("log.dlf", packets);
             Assert.Null(new IpxFileFilter().ConvertFile(dlf, null));
+            // The log now holds a jumped Lte run, with an oversize and a masked-out packet in it.
+            Dlf("log.dlf", packets.Take(5).Concat(new[] { Packet(Lte, T0 + 7200 * Sec, 20), Packet(Lte, T0, 12000),
+                Packet(Gsm, T0 + 7200 * Sec), Packet(Lte, T0 + 7201 * Sec), packets[5] }));
             var searcher = new LogmaskSearcher();
             searcher.SetFilterLogmask(new uint[] { Lte });
             var ipxStream = new MemoryStream();
@@ -208,10 +213,10 @@ namespace DorveTia.IO.Tests
             string result = new IpxFileFilter().IpxLogcodeFilter(Path.Combine(dir, "log.ipx"), ipxStream, dlfStream, searcher);
 
             Assert.EndsWith(".ipx", result);
-            Assert.Equal(packets[2].Concat(packets[5]), dlfStream.ToArray());
+            Assert.Equal(new[] { packets[2], Packet(Lte, T0, 20), Packet(Lte, T0), packets[5] }.SelectMany(p => p), dlfStream.ToArray());
             byte[] index = ipxStream.ToArray();
             Assert.Equal(4, index[5]);
-            Assert.Equal(new uint[] { 0, 16 }, new[] { BitConverter.ToUInt32(index, 55252), BitConverter.ToUInt32(index, 55256) });
+            Assert.Equal(new uint[] { 0, 16, 36, 52 }, Enumerable.Range(0, 4).Select(i => BitConverter.ToUInt32(index, 55252 + 4 * i)));
         }
 
         [Fact]
