@@ -167,7 +167,7 @@ namespace DorveTia.IO.Converter
                     GpsEntriesLeft.Clear();
                     for (i = 0; i < _leftlines.Length; i++)
                     {
-                        LoadGpsLine(_leftlines[i], GpsEntriesLeft);
+                        LoadGpsLine(_leftlines[i], GpsEntriesLeft, i);
                     }
                     GpsEntriesLeft.Sort();
                 }
@@ -316,10 +316,10 @@ namespace DorveTia.IO.Converter
         /// <param name="line">形如"20100823 09:44:08.020",N,31.0643085407126,L,121.525090978306"的数据</param>
         private void LoadGpsLine(String line)
         {
-            // Expected line layout: quoted timestamp, a marker, longitude, latitude; lines with
-            // fewer than four fields are dropped.
+            // Expected line layout: quoted timestamp, a marker, latitude, a marker, longitude; lines
+            // with fewer than five fields are dropped.
             String[] str = line.Split(',');
-            if (str.Length < 4)
+            if (str.Length < 5)
             {
                 return;
             }
@@ -334,14 +334,14 @@ namespace DorveTia.IO.Converter
 
             // Longitude
             double currentLongitude;
-            if (!double.TryParse(str[2], out currentLongitude))
+            if (!double.TryParse(str[4], NumberStyles.Float, CultureInfo.InvariantCulture, out currentLongitude))
             {
                 return;
             }
 
             // Latitude
             double currentLatitude;
-            if (!double.TryParse(str[3], out currentLatitude))
+            if (!double.TryParse(str[2], NumberStyles.Float, CultureInfo.InvariantCulture, out currentLatitude))
             {
                 return;
             }
@@ -480,13 +480,13 @@ namespace DorveTia.IO.Converter
             // point set and the last valid point seen across both files.
             for (i = 0; i < _leftlines.Length; i++)
             {
-                LoadGpsLine(_leftlines[i], GpsEntriesLeft);
+                LoadGpsLine(_leftlines[i], GpsEntriesLeft, i);
             }
             GpsEntriesLeft.Sort();
 
-            foreach (String line in _rightlines)
+            for (i = 0; i < _rightlines.Length; i++)
             {
-                LoadGpsLine(line, GpsEntriesRight);
+                LoadGpsLine(_rightlines[i], GpsEntriesRight, i);
             }
             GpsEntriesRight.Sort();
 
@@ -595,12 +595,12 @@ namespace DorveTia.IO.Converter
 
         /// <summary>
         /// Unlike the single-list loader, a field that does not parse becomes 0 and the line is
-        /// still kept, so the list lines up with the file lines for in-place edits.
+        /// still kept; each entry keeps the index of its file line for in-place edits.
         /// </summary>
-        private void LoadGpsLine(String line, List<GpsEntry> gpsEn)
+        private void LoadGpsLine(String line, List<GpsEntry> gpsEn, int lineIndex)
         {
             String[] str = line.Split(',');
-            if (str.Length < 4)
+            if (str.Length < 5)
             {
                 return;
             }
@@ -613,14 +613,14 @@ namespace DorveTia.IO.Converter
 
             // Longitude
             double currentLongitude;
-            if (!double.TryParse(str[2], out currentLongitude))
+            if (!double.TryParse(str[4], NumberStyles.Float, CultureInfo.InvariantCulture, out currentLongitude))
             {
                 currentLongitude = 0;
             }
 
             // Latitude
             double currentLatitude;
-            if (!double.TryParse(str[3], out currentLatitude))
+            if (!double.TryParse(str[2], NumberStyles.Float, CultureInfo.InvariantCulture, out currentLatitude))
             {
                 currentLatitude = 0;
             }
@@ -644,7 +644,7 @@ namespace DorveTia.IO.Converter
                 _endLatitude = currentLatitude;
             }
 
-            gpsEn.Add(new GpsEntry(timestamp, currentLongitude, currentLatitude));
+            gpsEn.Add(new GpsEntry(timestamp, currentLongitude, currentLatitude) { LineIndex = lineIndex });
         }
 
 
@@ -831,8 +831,8 @@ namespace DorveTia.IO.Converter
                                     GpsEntriesLeft[i].Longtitude = entryTmp.Longtitude;
                                     GpsEntriesLeft[i].Latitude = entryTmp.Latitude;
                                     // adjust line
-                                    _leftlines[i] = _rightlines[j];
-                                    GpsFile.EditFile(i + 1, _leftlines[i], leftFile);
+                                    _leftlines[entryLeft.LineIndex] = _rightlines[entryTmp.LineIndex];
+                                    GpsFile.EditFile(entryLeft.LineIndex + 1, _leftlines[entryLeft.LineIndex], leftFile);
                                     totalErr++;
                                 }
                             }

@@ -24,18 +24,24 @@ namespace DorveTia.IO.Converter
         #region ipf --> dlf --> ipx
         /// <summary>
         /// Converts ipf to dlf alongside the source file, then dlf to ipx, and collects GPS items
-        /// along the way.
+        /// along the way. Returns false when either step fails; a failed ipf to dlf step is logged
+        /// and stops before the dlf is indexed.
         /// </summary>
-        public void ConvertIpfToIpx(string ipfFileName)
+        public bool ConvertIpfToIpx(string ipfFileName)
         {
             // Ipf 2 Dlf
             string dlfFileName = ChangeFileNameExt(ipfFileName, "dlf");
             IpfToDlfFileConverter converter = new IpfToDlfFileConverter();
-            converter.ConvertFile(ipfFileName, null);
+            string error = converter.ConvertFile(ipfFileName, null);
+            if (!string.IsNullOrEmpty(error))
+            {
+                ServiceManager.LoggingService.Error(error, false);
+                return false;
+            }
 
             // Dlf 2 Ipx
             string ipxFileName = ChangeFileNameExt(ipfFileName, "ipx");
-            ConvertDlfToIpx(dlfFileName, ipxFileName);
+            return ConvertDlfToIpx(dlfFileName, ipxFileName);
         }
 
         /// <summary>

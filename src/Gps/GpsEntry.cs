@@ -20,6 +20,11 @@ namespace DorveTia.IO.Gps
 
         public double Latitude { get; set; }
 
+        /// <summary>
+        /// 该点在Gps文本文件中的行号（从0开始）
+        /// </summary>
+        public int LineIndex { get; set; }
+
         public int CompareTo(GpsEntry other)
         {
             return other == null ? 1 : Timestamp.CompareTo(other.Timestamp);

@@ -104,8 +104,8 @@ namespace DorveTia.IO.Src.Trp
         public static void DeleteDirectory(string dataPath)
         {
             DirectoryInfo dirInfo = new DirectoryInfo(dataPath);
-            // Any failure is swallowed, so the directory may be left partly deleted with no signal
-            // to the caller.
+            // Any failure is passed on to the caller, though the directory may be left partly
+            // deleted.
             try
             {
                 // Files are removed first because DirectoryInfo.Delete without recursion fails on
@@ -116,7 +116,7 @@ namespace DorveTia.IO.Src.Trp
                 Deleteirectorie(dirInfo);
             }
             catch
-            { ; }
+            { throw; }
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 
 namespace DorveTia.IO.Src.Trp
 {
@@ -52,10 +53,10 @@ namespace DorveTia.IO.Src.Trp
                                         propertyInfo.SetValue(model, Convert.ToBoolean(row[i]), null);
                                         break;
                                     case "System.Double":
-                                        propertyInfo.SetValue(model, Convert.ToDouble(row[i]), null);
+                                        propertyInfo.SetValue(model, Convert.ToDouble(row[i], CultureInfo.InvariantCulture), null);
                                         break;
                                     case "System.Decimal":
-                                        propertyInfo.SetValue(model, Convert.ToDecimal(row[i]), null);
+                                        propertyInfo.SetValue(model, Convert.ToDecimal(row[i], CultureInfo.InvariantCulture), null);
                                         break;
                                     default:
                                         // Other property types get the raw value; a type mismatch

@@ -183,7 +183,7 @@ namespace DorveTia.IO.Src.Trp
                 try
                 {
                     // Decompressed logs are written beside the source with a .log2 extension;
-                    // failures of one log are swallowed so the rest still convert.
+                    // failures of one log are swallowed so the rest still convert from a clean state.
                     var logfileName = Path.Combine(fileInfo.DirectoryName, Path.GetFileNameWithoutExtension(fileInfo.FullName) + ".log2");
                     FileUtil.DecompressFile(fileInfo.FullName, logfileName);
                     FileInfo info = new FileInfo(logfileName);
@@ -191,6 +191,8 @@ namespace DorveTia.IO.Src.Trp
                 }
                 catch(Exception ex)
                 {
+                    // DlfWrite skipped its own Reset when it threw.
+                    Reset();
                 }
             }
             // Empty output files are removed so only logs with content remain.
@@ -267,6 +269,10 @@ namespace DorveTia.IO.Src.Trp
                     }
                     catch(Exception ex)
                     {
+                        // Without a finished first pass the offset and time shift are unknown,
+                        // so this log is skipped like one with no stable run.
+                        Reset();
+                        return;
                     }
 
                     // OpenOrCreate on a fresh random name; the file is closed in finally even if
@@ -419,9 +425,9 @@ namespace DorveTia.IO.Src.Trp
                 else
                 {
                     offset = 20;//下次读20个字节
-                    if (byBuf.Length > 1)
+                    _readLength+=byBuf.Length;
+                    if (byBuf.Length > 3)
                     {
-                        _readLength+=byBuf.Length;
                         //data设备包
                         if (byBuf[0] == 0x00 && byBuf[1] == 0x02 && byBuf[2] == 0x10 && byBuf[3] == 0x00)
                         {
@@ -591,7 +597,7 @@ namespace DorveTia.IO.Src.Trp
 
                 // Sign plus 8 digits with the point removed, e.g. 12.5 gives "+01250000"; values
                 // of 1000 or more would make the packet longer than 55 bytes.
-                string longtitudeStr = gpsEntry.Longtitude.ToString("000.00000");
+                string longtitudeStr = gpsEntry.Longtitude.ToString("000.00000", System.Globalization.CultureInfo.InvariantCulture);
                 if (gpsEntry.Longtitude >= 0)
                 {
                     longtitudeStr = "+" + longtitudeStr;
@@ -603,7 +609,7 @@ namespace DorveTia.IO.Src.Trp
                 }
 
                 // Sign plus 7 digits, e.g. -3.25 gives "-0325000".
-                string latitude = gpsEntry.Latitude.ToString("00.00000");
+                string latitude = gpsEntry.Latitude.ToString("00.00000", System.Globalization.CultureInfo.InvariantCulture);
                 if (gpsEntry.Latitude >= 0)
                 {
                     latitude = "+" + latitude;
@@ -616,7 +622,7 @@ namespace DorveTia.IO.Src.Trp
                 }
 
                 // Altitude keeps its point: sign plus 8 characters, e.g. 12.5 gives "+00012.50".
-                string altitude = (gpsEntry.Altitude).ToString("00000.00");
+                string altitude = (gpsEntry.Altitude).ToString("00000.00", System.Globalization.CultureInfo.InvariantCulture);
                 if (gpsEntry.Altitude >= 0)
                 {
                     altitude = "+" + altitude;

@@ -28,12 +28,12 @@ namespace DorveTia.IO.Tests
             Directory.Delete(_dir, true);
         }
 
-        // A GPS text line as GpsAdjustTask parses it; null lon/lat leaves the fields empty.
+        // A GPS text line in the documented form "time",N,lat,L,lon; null lon/lat leaves the fields empty.
         private static string Line(double seconds, double? lon, double? lat)
         {
             return "\"" + Start.AddSeconds(seconds).ToString("yyyyMMdd HH:mm:ss.fff", CultureInfo.InvariantCulture) + "\",N,"
-                + (lon.HasValue ? lon.Value.ToString("0.00000", CultureInfo.InvariantCulture) : "") + ","
-                + (lat.HasValue ? lat.Value.ToString("0.00000", CultureInfo.InvariantCulture) : "");
+                + (lat.HasValue ? lat.Value.ToString("0.00000", CultureInfo.InvariantCulture) : "") + ",L,"
+                + (lon.HasValue ? lon.Value.ToString("0.00000", CultureInfo.InvariantCulture) : "");
         }
 
         // One point a second along a road, about 8.5 m apart.
@@ -58,6 +58,14 @@ namespace DorveTia.IO.Tests
                 BitConverter.ToDouble(bytes, 12 + i * 24), BitConverter.ToDouble(bytes, 20 + i * 24))).ToList();
         }
 
+        // Runs f on a machine whose culture writes a comma as decimal separator.
+        private static T InGermanCulture<T>(Func<T> f)
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { return f(); } finally { CultureInfo.CurrentCulture = culture; }
+        }
+
         private static long Ts(double seconds)
         {
             return MathTool.DateTimeToCount(Start.AddSeconds(seconds));
@@ -71,14 +79,15 @@ namespace DorveTia.IO.Tests
             const string keyB = "460001234567890_20200101080000_UE2_";
             var linesB = Enumerable.Range(0, 10).Select(i => RoutePoint(i, 0.2)).ToArray();
             var linesA = Enumerable.Range(0, 10).Select(i => i == 3 || i == 4 ? Line(i, null, null) : RoutePoint(i)).ToArray();
-            string a = WriteLines(keyA + "gps.txt", linesA);
-            string b = WriteLines(keyB + "gps.txt", linesB);
+            // A short first line and a log out of time order: the edits follow the file lines.
+            string a = WriteLines(keyA + "gps.txt", new[] { "GPS" }.Concat(linesA));
+            string b = WriteLines(keyB + "gps.txt", Enumerable.Reverse(linesB));
 
             new GpsAdjustTask().AdjustGpsDo(new[] { a, b });
 
             string[] combinedA = File.ReadAllLines(Path.Combine(_dir, keyA + "_adjust_gps.atxt"));
-            Assert.Equal(linesA.Take(3).Concat(linesB.Skip(3).Take(2)).Concat(linesA.Skip(5)), combinedA);
-            Assert.Equal(linesB, File.ReadAllLines(Path.Combine(_dir, keyB + "_adjust_gps.atxt")));
+            Assert.Equal(new[] { "GPS" }.Concat(linesA.Take(3)).Concat(linesB.Skip(3).Take(2)).Concat(linesA.Skip(5)), combinedA);
+            Assert.Equal(Enumerable.Reverse(linesB), File.ReadAllLines(Path.Combine(_dir, keyB + "_adjust_gps.atxt")));
 
             var borrowed = ReadGpsFile(Path.Combine(_dir, keyA + "_adjust_gps.ger"));
             Assert.Equal(new[] { Tuple.Create(Ts(3.2), 116.3003, 39.9), Tuple.Create(Ts(4.2), 116.3004, 39.9) }, borrowed);
@@ -161,7 +170,7 @@ namespace DorveTia.IO.Tests
             string early = WriteLines("early.txt", new[] { RoutePoint(0), Line(0.5, 0, 0), Line(0.8, 116.35, 39.9), RoutePoint(1) });
             var task = new GpsAdjustTask();
 
-            task.LoadGpsFiles(new[] { late, early });
+            InGermanCulture(() => { task.LoadGpsFiles(new[] { late, early }); return 0; });
 
             var entries = (List<GpsEntry>)typeof(GpsAdjustTask).GetField("GpsEntries", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(task);
             Assert.Equal(new[] { 0, 1, 2, 3 }.Select(s => Ts(s - 8 * 3600)), entries.Select(e => e.Timestamp));
@@ -231,7 +240,10 @@ namespace DorveTia.IO.Tests
         {
             string ipf = IndoorIpf(out var packets);
 
-            new IndoorGpsUtil().ConvertIpfToIpx(ipf);
+            Assert.True(new IndoorGpsUtil().ConvertIpfToIpx(ipf));
+            // A failed ipf to dlf step stops before any index is written.
+            Assert.False(new IndoorGpsUtil().ConvertIpfToIpx(Path.Combine(_dir, "missing.ipf")));
+            Assert.False(File.Exists(Path.Combine(_dir, "missing.ipx")));
 
             Assert.Equal(packets.SelectMany(p => p), File.ReadAllBytes(Path.Combine(_dir, "indoor.dlf")));
             Assert.Equal(packets, ReadIndex(Path.Combine(_dir, "indoor.ipx")));
@@ -250,7 +262,7 @@ namespace DorveTia.IO.Tests
                 AddEntry(zip, "raw.dlf", raw.SelectMany(p => p).ToArray());
             }
 
-            util.AdjustGpsFiles(new List<string> { skz });
+            InGermanCulture(() => { util.AdjustGpsFiles(new List<string> { skz }); return 0; });
 
             var adjusted = SplitPackets(File.ReadAllBytes(Path.Combine(_dir, "raw.dlf")));
             var gps = new[] { adjusted[0], adjusted[2] }.Select(p => GPSPacket.Parse(p, 0)).ToArray();
@@ -274,24 +286,40 @@ namespace DorveTia.IO.Tests
             }
         }
 
-        [Fact]
-        public void TrpToDlfWritesTrackPointsAfterTheDataPackets()
+        // A compressed UE log: each body behind a 20-byte header holding its length at bytes 18-19.
+        private static byte[] UeLog(IEnumerable<byte[]> bodies)
         {
-            DateTime startUtc = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            // Device time runs an hour behind; the first of five packets < 100 ms apart is aligned to StartTime.
-            long device = MathTool.DateTimeToCount(startUtc.AddHours(-1));
             var log = new MemoryStream();
             using (var gzip = new GZipStream(log, CompressionMode.Compress, true))
             {
-                foreach (int ms in new[] { 0, 50, 100, 150, 200, 2500, 2550 })
+                foreach (byte[] body in bodies)
                 {
-                    byte[] body = new byte[] { 0, 2, 0x10, 0, 0, 0 }.Concat(Packet(0xB0C0, device + ms * 1000L, new byte[] { 1, 2, 3, 4 })).ToArray();
                     byte[] head = new byte[20];
                     BitConverter.GetBytes((short)body.Length).CopyTo(head, 18);
                     gzip.Write(head, 0, 20);
                     gzip.Write(body, 0, body.Length);
                 }
             }
+            return log.ToArray();
+        }
+
+        private static IEnumerable<byte[]> UeData(long device, params int[] ms)
+        {
+            return ms.Select(m => new byte[] { 0, 2, 0x10, 0, 0, 0 }.Concat(Packet(0xB0C0, device + m * 1000L, new byte[] { 1, 2, 3, 4 })).ToArray());
+        }
+
+        [Fact]
+        public void TrpToDlfWritesTrackPointsAfterTheDataPackets()
+        {
+            DateTime startUtc = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            // Device time runs an hour behind; the first of five packets < 100 ms apart is aligned to StartTime.
+            long device = MathTool.DateTimeToCount(startUtc.AddHours(-1));
+            // Odd bodies of one and three bytes lead; a four-byte data body at the end stops the second pass.
+            byte[] odd = { 0, 2, 0x10, 0 };
+            byte[] log = UeLog(new[] { new byte[] { 1 }, odd.Take(3).ToArray() }.Concat(UeData(device, 0, 50, 100, 150, 200, 2500, 2550)).Concat(new[] { odd }));
+            // Another log two hours behind, and one whose first pass fails on a data body without a timestamp.
+            byte[] log2 = UeLog(UeData(MathTool.DateTimeToCount(startUtc.AddHours(-2)), 0, 50, 100, 150, 200).Concat(new[] { odd }));
+            byte[] log3 = UeLog(new[] { new byte[] { 0, 2, 0x10, 0, 0, 0 } }.Concat(UeData(device, 0, 50, 100, 150, 200)));
             const string content = "<Content><StartTime><Time>2020-01-01T00:00:00Z</Time><TimeZoneIdentifier>UTC</TimeZoneIdentifier><UtcOffset>0</UtcOffset></StartTime>"
                 + "<StopTime><Time>2020-01-01T00:10:00Z</Time><TimeZoneIdentifier>UTC</TimeZoneIdentifier><UtcOffset>0</UtcOffset></StopTime></Content>";
             // Track points at 0, 1, 2 and 3 s: the second and third fall behind the packet at 2.5 s.
@@ -302,15 +330,20 @@ namespace DorveTia.IO.Tests
             {
                 AddEntry(zip, "trp/content.xml", Encoding.UTF8.GetBytes(content));
                 AddEntry(zip, "trp/positions/wptrack.xml", Encoding.UTF8.GetBytes(track));
-                AddEntry(zip, "data/ue/a.log", log.ToArray());
+                AddEntry(zip, "data/ue/a.log", log);
+                AddEntry(zip, "data/ue2/b.log", log2);
+                AddEntry(zip, "data/ue3/c.log", log3);
             }
             string outDir = Directory.CreateDirectory(Path.Combine(_dir, "out")).FullName;
 
-            string result = new TrpToDlf(trp, outDir).Start();
+            string result = InGermanCulture(() => new TrpToDlf(trp, outDir).Start());
 
             Assert.Equal(Path.Combine(outDir, "drive"), result);
-            string dlf = Assert.Single(Directory.GetFiles(result, "*.dlf"));
+            string dlf = Assert.Single(Directory.GetFiles(result, "*_ue.dlf"));
             Assert.EndsWith("_drive_data_ue.dlf", dlf);
+            // The log whose first pass failed is skipped; the other log after a failed one gets its own time shift.
+            Assert.Equal(2, Directory.GetFiles(result, "*.dlf").Length);
+            Assert.Equal(0x1FEE, BitConverter.ToUInt16(SplitPackets(File.ReadAllBytes(Assert.Single(Directory.GetFiles(result, "*_ue2.dlf"))))[1], 2));
             var packets = SplitPackets(File.ReadAllBytes(dlf));
             Assert.Equal(new ushort[] { 0xB0C0, 0x1FEE, 0xB0C0, 0xB0C0, 0xB0C0, 0xB0C0, 0xB0C0, 0x1FEE, 0xB0C0 },
                 packets.Select(p => BitConverter.ToUInt16(p, 2)));
@@ -327,7 +360,7 @@ namespace DorveTia.IO.Tests
             string content = WriteLines("content.xml", new[] { "<Content><StartTime><Time>2020-01-01T08:00:00+08:00</Time><TimeZoneIdentifier>China Standard Time</TimeZoneIdentifier><UtcOffset>480</UtcOffset></StartTime>"
                 + "<StopTime><Time>2020-01-01T00:10:00Z</Time><UtcOffset>0</UtcOffset></StopTime></Content>" });
 
-            var point = Assert.Single(Trkpt.GetGPSFile(gpx));
+            var point = Assert.Single(InGermanCulture(() => Trkpt.GetGPSFile(gpx)));
             var times = ContentTime.GetContent(content);
 
             Assert.Equal(Tuple.Create(39.9, 116.3, "2020-01-01T00:00:00Z", "p1", 0.0), Tuple.Create(point.lat, point.lon, point.time, point.name, point.geoidheight));

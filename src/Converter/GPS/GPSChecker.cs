@@ -84,7 +84,7 @@ namespace DorveTia.IO.Converter.GPS
 
         private static string FormatDegree(double value, string format)
         {
-            string text = value.ToString(format);
+            string text = value.ToString(format, System.Globalization.CultureInfo.InvariantCulture);
             if (value >= 0)
             {
                 text = "+" + text;
