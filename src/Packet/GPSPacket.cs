@@ -265,7 +265,7 @@ namespace DorveTia.IO.Packet
 
                 string alStr = gpsStr.Substring(27, 8);
                 double height = 0;
-                double.TryParse(alStr, out height);
+                double.TryParse(alStr, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out height);
                 gpsPacket.Altitude = height;
 
                 string headingStr = gpsStr.Substring(35, 3);
@@ -329,7 +329,7 @@ namespace DorveTia.IO.Packet
 
                 string alStr = gpsStr.Substring(29, 8);
                 double height = 0;
-                double.TryParse(alStr, out height);
+                double.TryParse(alStr, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out height);
                 gpsPacket.Altitude = height;
 
                 string headingStr = gpsStr.Substring(37, 3);
@@ -357,7 +357,7 @@ namespace DorveTia.IO.Packet
         private static string Get3DGpsTime(string p)
         {
             double dtime = 0;
-            if (!double.TryParse(p, out dtime))
+            if (!double.TryParse(p, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out dtime))
             {
                 return "-";
             }
