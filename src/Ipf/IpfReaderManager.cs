@@ -21,10 +21,9 @@ namespace DorveTia.IO.Ipf
             if (fileName.EndsWith(".ipf", StringComparison.OrdinalIgnoreCase))
             {
                 int version = 0;
-                // FileMode.OpenOrCreate creates an empty file when the path does not exist.
-                // ReadByte then returns -1, which is at or below VERSION_3 and picks the V3
-                // reader.
-                using (FileStream fs = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+                // A missing file throws FileNotFoundException. A file shorter than six bytes reads
+                // -1, which is at or below VERSION_3 and picks the V3 reader.
+                using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     fs.Seek(5, SeekOrigin.Begin);
                     version = fs.ReadByte();
@@ -55,7 +54,7 @@ namespace DorveTia.IO.Ipf
             else if (fileName.EndsWith(".ipx", StringComparison.OrdinalIgnoreCase))
             {
                 int version = 0;
-                using (FileStream fs = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+                using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     fs.Seek(5, SeekOrigin.Begin);
                     version = fs.ReadByte();
@@ -104,7 +103,7 @@ namespace DorveTia.IO.Ipf
         public static ISequenceStepReader CreateSequenceStepReader(String fileName)
         {
             int version = 0;
-            // Unlike CreateReader, this opens read-only and fails if the file is missing. There is
+            // Like CreateReader, this opens read-only and fails if the file is missing. There is
             // no extension check and no version 5 branch.
             using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read))
             {

@@ -80,7 +80,7 @@ namespace DorveTia.IO.Ipf
 
         public bool Open(string ipfFileName, bool useCache)
         {
-            if (this.isOpened)
+            if (this.isOpened && ipfFileName == this.fileName)
             {
                 return true;
             }
@@ -103,6 +103,9 @@ namespace DorveTia.IO.Ipf
                 {
                     this.InitBuffer();
                 }
+                this.isShareMode = false;
+                this.accessMutex = null;
+                this.ipfHeaderKeyInfo = null;
                 try
                 {
                     this.fileStream = IpfWriter.GetFileStream(this.fileName);
@@ -143,6 +146,14 @@ namespace DorveTia.IO.Ipf
                 }
                 if (!this.LoadHeader())
                 {
+                    if (this.isShareMode)
+                    {
+                        IpfWriter.CloseFileStream(this.fileName);
+                    }
+                    else
+                    {
+                        this.fileStream.Close();
+                    }
                     return false;
                 }
                 if (this.isShareMode)
@@ -1737,7 +1748,10 @@ namespace DorveTia.IO.Ipf
                 return;
             }
             this.isOpened = false;
+            this.initializeCompleted = false;
             this.buffer = null;
+            this.blockCache = null;
+            this.filterCondition = null;
             this.segmentIndexes = null;
             this.blockIndexes = null;
             this.fileHeader.Dispose();

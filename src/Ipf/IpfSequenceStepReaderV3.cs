@@ -73,7 +73,7 @@ namespace DorveTia.IO.Ipf
         /// <exception cref="IpfFileException">Open file fail or invalid file format.</exception>
         public void Open(string ipfFileName, bool shareMode = false)
         {
-            if(isOpened)
+            if(isOpened && ipfFileName == fileName)
             {
             }
             else

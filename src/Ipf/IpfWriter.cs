@@ -250,6 +250,7 @@ namespace DorveTia.IO.Ipf
 		{
 			if (!LockFile())
 			{
+				fileStream.Close();
 				throw new IpfFileException("Lock failed.");
 			}
 
@@ -347,7 +348,7 @@ namespace DorveTia.IO.Ipf
 				return -11;
 			}
 			// header.Length为12
-			if (header != null && data.Length < offset + length - 12)
+			if (header != null && data.Length < offset + length)
 			{
 				return -12;
 			}
@@ -425,7 +426,7 @@ namespace DorveTia.IO.Ipf
 						AdjustIndoorGPS(header, data, offset, length);
                     }
 
-					if (!GPSPacket.Parse(lastGPSPacket, data, offset + 12,
+					if (!GPSPacket.Parse(lastGPSPacket, data, header != null ? offset : offset + 12,
 						currentPacketHeader))
 					{
 						return -4;
@@ -1029,6 +1030,7 @@ namespace DorveTia.IO.Ipf
 
 					lock (dictWriters)
 					{
+						IsOpened = false;
 						if (referenceCount == 0)
 						{
 							_writer.Close();
@@ -1039,7 +1041,6 @@ namespace DorveTia.IO.Ipf
 							GC.Collect();
 						}
 					}
-					IsOpened = false;
 				}
 			}
 		}
@@ -1247,7 +1248,7 @@ namespace DorveTia.IO.Ipf
 
 		void AdjustIndoorGPS(byte[] header, byte[] data, int offset, int length)
 		{			
-			if (!GPSPacket.Parse(lastGPSPacket, data, offset + 12,
+			if (!GPSPacket.Parse(lastGPSPacket, data, header != null ? offset : offset + 12,
 						currentPacketHeader))
 			{
 				return;
@@ -1275,7 +1276,7 @@ namespace DorveTia.IO.Ipf
 			// After the point is removed, longitude takes 9 bytes, for example +11639748, starting
 			// 10 bytes into the payload. Latitude follows in 8 bytes, for example +3990000.
 			char[] charArray = text_lon.Replace(".", string.Empty).ToCharArray();
-			int dest_offset = offset + 12 + 10;
+			int dest_offset = (header != null ? offset : offset + 12) + 10;
 			foreach (char c in charArray)
 			{
 				data[dest_offset++] = (byte)c;

@@ -64,17 +64,16 @@ namespace DorveTia.IO.Src.Ipf
         {
             // Copying starts from the stream's beginning regardless of its current position.
             writeStream.Seek(0, SeekOrigin.Begin);
-            // OpenOrCreate keeps an existing file's bytes beyond the new length, so writing a
-            // shorter stream over a longer file leaves old data at the end.
+            // OpenOrCreate keeps an existing file, so it is cut or grown to the stream's length.
             using (var fs = new FileStream(fileName, FileMode.OpenOrCreate))
             {
+                fs.SetLength(writeStream.Length);
                 // Mapping a zero-length region throws, so an empty stream writes nothing and
-                // leaves the file unchanged.
+                // leaves the file empty.
                 if (writeStream.Length > 0)
                 {
-                    // Creating the mapping with a capacity grows the file to at least
-                    // writeStream.Length bytes; the final true keeps fs open so the using block
-                    // closes it.
+                    // The capacity is the file's length; the final true keeps fs open so the using
+                    // block closes it.
                     using (var mapFile = MemoryMappedFile.CreateFromFile(fs, Guid.NewGuid().ToString(), writeStream.Length,
                                                                          MemoryMappedFileAccess.ReadWrite,
                                                                          null,
@@ -120,18 +119,17 @@ namespace DorveTia.IO.Src.Ipf
 
         public static void FastWriteBufferToFile(string fileName, int fileStart, byte[] buffer, int start, int count)
         {
-            // FileMode.Create truncates, so the mapping capacity of count bytes becomes the file
-            // length.
+            // FileMode.Create truncates, so the file is sized to fileStart + count bytes, the
+            // mapping capacity.
             using (var fs = new FileStream(fileName, FileMode.Create))
             {
-                using (var mapFile = MemoryMappedFile.CreateFromFile(fs, Guid.NewGuid().ToString(), count,
+                fs.SetLength((long)fileStart + count);
+                using (var mapFile = MemoryMappedFile.CreateFromFile(fs, Guid.NewGuid().ToString(), (long)fileStart + count,
                                                                      MemoryMappedFileAccess.ReadWrite,
                                                                      null,
                                                                      HandleInheritability.Inheritable,
                                                                      true))
                 {
-                    // The view covers fileStart..fileStart+count but the mapping holds only count
-                    // bytes, so a non-zero fileStart needs a capacity larger than count.
                     var viewStream = mapFile.CreateViewStream(fileStart, count);
                     viewStream.Write(buffer, start, count);
                     viewStream.Flush();
@@ -147,7 +145,8 @@ namespace DorveTia.IO.Src.Ipf
         /// </summary>
         public static void FastWriteBufferToFile(FileStream fileStream, int fileStart, byte[] buffer, int start, int count)
         {
-            using (var mapFile = MemoryMappedFile.CreateFromFile(fileStream, Guid.NewGuid().ToString(), count,
+            fileStream.SetLength(Math.Max(fileStream.Length, (long)fileStart + count));
+            using (var mapFile = MemoryMappedFile.CreateFromFile(fileStream, Guid.NewGuid().ToString(), fileStream.Length,
                                                                  MemoryMappedFileAccess.ReadWrite,
                                                                  null,
                                                                  HandleInheritability.Inheritable,

@@ -188,6 +188,11 @@ namespace DorveTia.IO.Tests
             File.WriteAllBytes(bad, new byte[] { 0, 0, 1, 0, 0, 9, 0, 0 });
             Assert.Throws<IpfFileException>(() => IpfReaderManager.CreateReader(bad, ""));
             Assert.Throws<IpfFileException>(() => IpfReaderManager.CreateReader(Path.Combine(dir, "a.txt"), ""));
+            foreach (string missing in new[] { Path.Combine(dir, "none.ipf"), Path.Combine(dir, "none.ipx") })
+            {
+                Assert.Throws<FileNotFoundException>(() => IpfReaderManager.CreateReader(missing, ""));
+                Assert.False(File.Exists(missing));
+            }
             File.WriteAllBytes(bad, new byte[100]);
             ISequenceStepReader s = IpfReaderManager.CreateSequenceStepReader(bad);
             Assert.Throws<IpfFileException>(() => s.Open(bad));
@@ -239,6 +244,11 @@ namespace DorveTia.IO.Tests
             Assert.Equal(Pkt(65285), Read(r, 65285));
             w.Close();
             Assert.False(IpfReaderManager.IsWriting(ipf));
+            r.Close();
+            // Reopened once the writer is gone, the file is read as a plain file.
+            Assert.True(r.Open(ipf));
+            Assert.Equal(Pkt(65285), Read(r, 65285));
+            Assert.Equal(-1, r.GotoTimestamp(Ts(70000) + Tz));
             r.Close();
         }
 

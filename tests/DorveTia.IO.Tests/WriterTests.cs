@@ -108,6 +108,7 @@ namespace DorveTia.IO.Tests
             w.SetImsi(Encoding.ASCII.GetBytes("460001234567890"));
             foreach (byte[] p in packets) Assert.Equal(1, w.Write(p, 0, p.Length));
             Assert.Equal("Packet length error.", IpfWriter.ErrorCodeToString(w.Write(Hand(0xB800, T0 + 2000, 30), 0, 20)));
+            Assert.Equal(-12, w.Write(Hand(0xB800, T0 + 2000, 20).Take(12).ToArray(), new byte[5], 0, 8));
             w.Close();
 
             byte[] f = File.ReadAllBytes(path);
@@ -123,6 +124,20 @@ namespace DorveTia.IO.Tests
             Assert.Equal(packets.SelectMany(p => p), f.Skip(43476).Take(end - 43476));
             Block(f, end, 3, 43476, "1002=1 1FF1=1 B800=1");
             Assert.Equal(end + 57, f.Length);
+        }
+
+        [Fact]
+        public void MemoryMapFileHelperWritesAtOffsets()
+        {
+            string path = Path.Combine(NewDir(), "m.bin");
+            File.WriteAllBytes(path, new byte[10]);
+            Src.Ipf.MemoryMapFileHelper.FastWriteStreamToFile(path, new MemoryStream(new byte[] { 1, 2, 3 }));
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(path));
+            Src.Ipf.MemoryMapFileHelper.FastWriteBufferToFile(path, 2, new byte[] { 9, 8, 7 }, 1, 2);
+            Assert.Equal(new byte[] { 0, 0, 8, 7 }, File.ReadAllBytes(path));
+            using (var fs = new FileStream(path, FileMode.Open))
+                Src.Ipf.MemoryMapFileHelper.FastWriteBufferToFile(fs, 1, new byte[] { 5 }, 0, 1);
+            Assert.Equal(new byte[] { 0, 5, 8, 7 }, File.ReadAllBytes(path));
         }
 
         [Fact]
@@ -241,10 +256,13 @@ namespace DorveTia.IO.Tests
             w.Open(path);
             byte[] p = Gps(T0, 25000, 50000);
             Assert.Equal(1, w.Write(p, 0, p.Length));
+            p = Gps(T0, 25000, 50000);
+            Assert.Equal(1, w.Write(p.Take(12).ToArray(), p.Skip(12).ToArray(), 0, 35));
             w.Close();
 
             byte[] f = File.ReadAllBytes(path);
             Assert.Equal("+11625000+3850000", Ascii(f, 43476 + 22, 17));
+            Assert.Equal("+11625000+3850000", Ascii(f, 43476 + 47 + 22, 17));
             Assert.Equal(new[] { 3850000, 11625000, 3850000, 11625000 }, Box(f, 48));
             IndoorGpsConverter.GetFillExtend(116, 39, 117, 40, 90, out double lon1, out double lat1, out double lon2, out double lat2);
             Assert.Equal(new[] { 116.0, 38, 117, 39 }, new[] { lon1, lat1, lon2, lat2 }.Select(x => Math.Round(x, 9)));
