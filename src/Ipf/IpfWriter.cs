@@ -1056,7 +1056,7 @@ namespace DorveTia.IO.Ipf
 				throw new IpfFileException("Save to file fail.");
 			}
 
-			FileStream file = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+			FileStream file = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
 			memoryStream.WriteTo(file);
 			file.Close();
 			file.Dispose();

@@ -124,6 +124,15 @@ namespace DorveTia.IO.Tests
             Assert.Equal(packets.SelectMany(p => p), f.Skip(43476).Take(end - 43476));
             Block(f, end, 3, 43476, "1002=1 1FF1=1 B800=1");
             Assert.Equal(end + 57, f.Length);
+
+            // Memory mode writes at Close over the longer file already there.
+            File.WriteAllBytes(path, new byte[f.Length + 9]);
+            w = new IpfWriter();
+            w.SetMemoryStreamMode(true);
+            w.Open(path);
+            foreach (byte[] p in packets) Assert.Equal(1, w.Write(p, 0, p.Length));
+            w.Close();
+            Assert.Equal(f.Length, File.ReadAllBytes(path).Length);
         }
 
         [Fact]
