@@ -988,14 +988,14 @@ namespace DorveTia.IO.Ipf
 		}
 
 		/// <summary>
-		/// A BeginTime above MaxTimestamp is used directly; otherwise the current local time is
-		/// used.
+		/// A valid BeginTime (above 0, below MaxTimestamp) is used directly; otherwise the current
+		/// local time is used.
 		/// </summary>
 		private void CheckRecrodTime()
 		{
 			if (fileHeader.FixedPart.RecordingTime == 0)
 			{
-				if (fileHeader.FixedPart.BeginTime > PacketHeader.MaxTimestamp)
+				if (fileHeader.FixedPart.BeginTime > 0 && fileHeader.FixedPart.BeginTime < PacketHeader.MaxTimestamp)
 				{
 					// 移动终端的时间戳和GPS时间一致
 					fileHeader.FixedPart.RecordingTime = fileHeader.FixedPart.BeginTime;

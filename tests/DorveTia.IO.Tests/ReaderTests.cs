@@ -170,8 +170,7 @@ namespace DorveTia.IO.Tests
             Assert.Equal(Ts(0) + Tz, r.BeginTimestamp());
             Assert.Equal(Ts(n - 1) + Tz, r.EndTimestamp());
             Assert.Equal(PacketHeader.MSTimestampToDateTime(Ts(n - 1) + Tz), r.EndTime);
-            if (version == 5) Assert.Equal(PacketHeader.MSTimestampToDateTime(Ts(0)), r.GetRecordTime());
-            else Assert.InRange(r.GetRecordTime(), DateTime.Now.AddMinutes(-5), DateTime.Now);
+            Assert.Equal(PacketHeader.MSTimestampToDateTime(Ts(0)), r.GetRecordTime());
             var codes = Enumerable.Range(0, n).GroupBy(Id).ToDictionary(g => g.Key, g => g.Count());
             Assert.Equal(codes.OrderBy(c => c.Key), r.LogCodes.OrderBy(c => c.Key));
             Assert.Equal(File.ReadAllBytes(file).Skip(80).Take(20), r.GetId());
@@ -300,7 +299,7 @@ namespace DorveTia.IO.Tests
             Assert.True(s.PeekPacketHeader(ref h));
             Assert.Equal(Ts(300) + Tz, h.TimeStamp);
             Assert.Equal(PacketHeader.MSTimestampToDateTime(Ts(n - 1) + Tz), s.EndTime);
-            Assert.InRange(s.GetRecordTime(), DateTime.Now.AddMinutes(-5), DateTime.Now);
+            Assert.Equal(PacketHeader.MSTimestampToDateTime(Ts(0)), s.GetRecordTime());
             s.Reset();
             Assert.True(s.IsFirstPacket());
             s.Next();
