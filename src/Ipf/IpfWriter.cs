@@ -1268,7 +1268,7 @@ namespace DorveTia.IO.Ipf
 			IndoorGpsConverter.Rotate(indoorGPS_lon1, indoorGPS_lat1, lon, lat, this.indoor_angle, out adjustLon, out adjustLat);
 
 			// 需要保证数据格式前面为000.00000,
-			string text_lon = adjustLon.ToString("000.00000");
+			string text_lon = adjustLon.ToString("000.00000", System.Globalization.CultureInfo.InvariantCulture);
 			if (adjustLon >= 0)
 			{
 				text_lon = "+" + text_lon;
@@ -1283,7 +1283,7 @@ namespace DorveTia.IO.Ipf
 			}
 
 			// 需要保证数据格式前面为00.00000，
-			string text_lat = adjustLat.ToString("00.00000");
+			string text_lat = adjustLat.ToString("00.00000", System.Globalization.CultureInfo.InvariantCulture);
 			if (adjustLat >= 0)
 			{
 				text_lat = "+" + text_lat;

@@ -179,6 +179,10 @@ namespace DorveTia.IO.Tests
             Assert.Equal(GisDistance.GetDistanceMeter(Lat, Lon, Lat + 50, Lon), r.GetGpsDistance());
             Assert.True(r.GetGpsDistance() > 0);
             r.Close();
+            // A closed reader opens the file again and reads it afresh.
+            Assert.True(r.Open(file));
+            Assert.Equal(Pkt(299), Read(r, 299));
+            r.Close();
         }
 
         [Fact]
@@ -238,6 +242,10 @@ namespace DorveTia.IO.Tests
                 Assert.Equal(Pkt(7 * j), Read(r, j));
                 if (version == 5) Assert.Equal(7 * j, r.GetIndexOfFilterPacket());
             }
+            // Closing drops the filter, so the file opens again unfiltered.
+            r.Close();
+            Assert.True(r.Open(file));
+            Assert.False(r.IsFiltered);
             r.SetFilterOff();
             Assert.Equal(Big, r.Count());
             Assert.Equal(Pkt(65300), Read(r, 65300));

@@ -1233,6 +1233,8 @@ namespace DorveTia.IO.Ipf.v5
             }
 
             this.isOpened = false;
+            this.initializeCompleted = false;
+            this.filterCondition = null;
             this.buffer = null;
             this.segmentIndexes = null;
             this.blockIndexes = null;
